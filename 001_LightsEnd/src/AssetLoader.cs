@@ -1,4 +1,3 @@
-using teltevia.Platformer.Engine.Assets;
 using Microsoft.Xna.Framework.Graphics;
 using System.Collections.Generic;
 using System.Threading;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework.Audio;
-using teltevia.Platformer.Engine.Assets;
 
 namespace LightsEnd
 {

@@ -155,5 +155,11 @@ namespace LightsEnd
         /// Global flag read elsewhere. Nothing in this file reads it.
         /// </summary>
         public static bool PasswordProtect = false;
+
+        /// <summary>
+        /// Whether the splash screen moves on to the title as soon as the menu assets are ready,
+        /// without holding for its 2 seconds.
+        /// </summary>
+        public static bool SkipSysabex = false;
     }
 }

@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.Input;
 using Content = Microsoft.Xna.Framework.Content;
 using Xna = Microsoft.Xna.Framework;
 
-using LightsEnd.LightsEndData;
+using LightsEndData;
 
 namespace LightsEnd
 {

@@ -291,7 +291,7 @@ namespace LightsEnd
 							StorageContainer storageContainer = Save.storageDevice.OpenContainer("LightsEnd");
 							if (storageContainer != null)
 							{
-								string path = Path.Combine(storageContainer.Path, "save.sav");
+								string path = System.IO.Path.Combine(storageContainer.Path, "save.sav");
 								FileStream fileStream = File.Create(path);
 								if (fileStream != null && fileStream.CanWrite)
 								{
@@ -324,7 +324,7 @@ namespace LightsEnd
 							StorageContainer storageContainer2 = Save.storageDevice.OpenContainer("LightsEnd");
 							if (storageContainer2 != null)
 							{
-								string path2 = Path.Combine(storageContainer2.Path, "save.sav");
+								string path2 = System.IO.Path.Combine(storageContainer2.Path, "save.sav");
 								if (File.Exists(path2))
 								{
 									// If opening fails or the stream is unreadable the loop
@@ -358,7 +358,7 @@ namespace LightsEnd
 							StorageContainer storageContainer3 = Save.storageDevice.OpenContainer("LightsEnd");
 							if (storageContainer3 != null)
 							{
-								string path3 = Path.Combine(storageContainer3.Path, "save.sav");
+								string path3 = System.IO.Path.Combine(storageContainer3.Path, "save.sav");
 								if (File.Exists(path3))
 								{
 									File.Delete(path3);
