@@ -29,7 +29,12 @@ namespace LightsEnd.Tests
 			{
 				Directory.Delete("SavedGames", true);
 			}
-			typeof(Gamer).GetField("signedInGamers", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(typeof(SignedInGamerCollection), true));
+			SignOut();
+			// An earlier game's save, input commands and dialog stay in statics: a fresh process has none.
+			Set(typeof(Save), "zoneLoaded", 0);
+			DialogManager.Flush();
+			Get<IList>(typeof(InputManager), "activatedCommands").Clear();
+			Get<IList>(typeof(InputManager), "savedCommands").Clear();
 			Guide.IsTrialMode = true;
 			LightsEndGame.ConstructSingleton();
 			Game = LightsEndGame.Get();
@@ -84,6 +89,33 @@ namespace LightsEnd.Tests
 		}
 
 		/// <summary>
+		/// Signs every profile out, as a guide closed without a sign-in leaves it.
+		/// </summary>
+		public static void SignOut()
+		{
+			typeof(Gamer).GetField("signedInGamers", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Activator.CreateInstance(typeof(SignedInGamerCollection), true));
+		}
+
+		/// <summary>
+		/// A save of the zone where the storage stand-in keeps it, for the title to find.
+		/// </summary>
+		public static void WriteSave(int zone)
+		{
+			Directory.CreateDirectory("SavedGames/LightsEnd");
+			File.WriteAllBytes(SavePath, new byte[] { (byte)zone });
+		}
+
+		public const string SavePath = "SavedGames/LightsEnd/save.sav";
+
+		/// <summary>
+		/// Whether the game has called Exit.
+		/// </summary>
+		public bool Exited
+		{
+			get { return Get<bool>(Game, "exiting"); }
+		}
+
+		/// <summary>
 		/// A private field of the object, or of the type when obj is a Type.
 		/// </summary>
 		public static T Get<T>(object obj, string name)
@@ -110,12 +142,28 @@ namespace LightsEnd.Tests
 		public void Dispose()
 		{
 			DateTime end = DateTime.Now.AddSeconds(10);
-			while (DateTime.Now < end && (AssetLoader.CurrentlyLoadingAsset != "" || LoaderBusy()))
+			while (DateTime.Now < end && Loading())
 			{
 				Thread.Sleep(5);
 			}
 			Keyboard.Release(Keys.Enter);
 			Game.Dispose();
+			Guide.IsTrialMode = true;
+		}
+
+		/// <summary>
+		/// Runs frames until nothing has been loading for 5 frames running, so that an exit's abort,
+		/// which makes the loader drop what is queued, cuts off no load.
+		/// </summary>
+		public void Settle()
+		{
+			int quiet = 0;
+			Until(() => (Loading() ? quiet = 0 : ++quiet) >= 5, "the loads to end");
+		}
+
+		static bool Loading()
+		{
+			return AssetLoader.CurrentlyLoadingAsset != "" || LoaderBusy();
 		}
 
 		static bool LoaderBusy()

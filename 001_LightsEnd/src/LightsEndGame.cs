@@ -631,7 +631,7 @@ namespace LightsEnd
 				// texture and the music are ready (or not needed) before switching to the title.
 				if (sysabexProgress > 2.0f || G.SkipSysabex)
 				{
-					if ((G.AutoLoad || MenuAButton != null && MenuAButton.Loaded()) &&
+					if (G.AutoLoad || MenuAButton != null && MenuAButton.Loaded() &&
 						titleScreenTexture != null && titleScreenTexture.Asset != null)
 					{
 						if (AudioManager.MusicReady() || !G.EnableSound || G.AutoLoad)

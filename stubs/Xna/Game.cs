@@ -162,8 +162,7 @@ namespace Microsoft.Xna.Framework
 		}
 
 		/// <summary>
-		/// For tests: the first call initializes the game as Run does, without a window; each call
-		/// then runs one Update and one Draw with this elapsed time.
+		/// For tests: one Update and Draw with this elapsed time; the first call initializes, no window.
 		/// </summary>
 		public void Tick(TimeSpan elapsed)
 		{

@@ -48,9 +48,16 @@ namespace Microsoft.Xna.Framework.GamerServices
 		public static bool IsVisible { get; private set; }
 
 		/// <summary>
-		/// The marketplace answers unpaid, so this is true; only tests set it.
+		/// The marketplace answers unpaid, so this is true; only tests set it false, and simulating
+		/// trial mode keeps it true.
 		/// </summary>
-		public static bool IsTrialMode { get; set; } = true;
+		public static bool IsTrialMode
+		{
+			get { return trialMode || SimulateTrialMode; }
+			set { trialMode = value; }
+		}
+
+		static bool trialMode = true;
 
 		public static bool SimulateTrialMode { get; set; }
 

@@ -261,35 +261,12 @@ namespace Microsoft.Xna.Framework.Graphics
 		/// </summary>
 		public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color)
 		{
-			Rectangle source = sourceRectangle ?? new Rectangle(0, 0, texture.Width, texture.Height);
 			Rectangle dest = destinationRectangle;
-			bool mirror = source.Width < 0;
-			if (mirror)
-			{
-				source.X += source.Width;
-				source.Width = -source.Width;
-			}
-			ImageAttributes attributes = null;
-			// White draws the texture as it is; any other colour scales its channels.
-			if (color != Color.White)
-			{
-				ColorMatrix matrix = new ColorMatrix();
-				matrix.Matrix00 = color.R / 255f;
-				matrix.Matrix11 = color.G / 255f;
-				matrix.Matrix22 = color.B / 255f;
-				matrix.Matrix33 = color.A / 255f;
-				attributes = new ImageAttributes();
-				attributes.SetColorMatrix(matrix);
-			}
-			System.Drawing.Rectangle src = new System.Drawing.Rectangle(source.X, source.Y, source.Width, source.Height);
-			PointF[] corners = mirror
+			Rectangle source = sourceRectangle ?? new Rectangle(0, 0, texture.Width, texture.Height);
+			PointF[] corners = source.Width < 0
 				? new[] { new PointF(dest.Right, dest.Y), new PointF(dest.X, dest.Y), new PointF(dest.Right, dest.Bottom) }
 				: new[] { new PointF(dest.X, dest.Y), new PointF(dest.Right, dest.Y), new PointF(dest.X, dest.Bottom) };
-			device.Canvas.DrawImage(texture.Bitmap, corners, src, GraphicsUnit.Pixel, attributes);
-			if (attributes != null)
-			{
-				attributes.Dispose();
-			}
+			Draw(texture, corners, source, color);
 		}
 
 		/// <summary>
@@ -299,13 +276,52 @@ namespace Microsoft.Xna.Framework.Graphics
 		public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth)
 		{
 			Rectangle source = sourceRectangle ?? new Rectangle(0, 0, texture.Width, texture.Height);
-			DrawingGraphics g = device.Canvas;
-			Matrix transform = g.Transform;
-			g.TranslateTransform(position.X, position.Y);
-			g.RotateTransform(rotation * 180f / (float)Math.PI);
-			g.ScaleTransform(scale, scale);
-			Draw(texture, new Rectangle((int)-origin.X, (int)-origin.Y, Math.Abs(source.Width), source.Height), source, color);
-			g.Transform = transform;
+			float cos = (float)Math.Cos(rotation) * scale;
+			float sin = (float)Math.Sin(rotation) * scale;
+			Func<float, float, PointF> place = (x, y) => new PointF(position.X + (x - origin.X) * cos - (y - origin.Y) * sin, position.Y + (x - origin.X) * sin + (y - origin.Y) * cos);
+			int w = Math.Abs(source.Width);
+			Draw(texture, new[] { place(0, 0), place(w, 0), place(0, source.Height) }, source, color);
+		}
+
+		/// <summary>
+		/// Draws the source's upper-left, upper-right and lower-left corners at the three points,
+		/// tinted by the colour (white draws the texture as it is).
+		/// </summary>
+		void Draw(Texture2D texture, PointF[] corners, Rectangle source, Color color)
+		{
+			if (source.Width < 0)
+			{
+				source.X += source.Width;
+				source.Width = -source.Width;
+			}
+			// Tiling keeps a stretched texture's edges from fading into nothing.
+			ImageAttributes attributes = plain;
+			if (color != Color.White)
+			{
+				ColorMatrix matrix = new ColorMatrix();
+				matrix.Matrix00 = color.R / 255f;
+				matrix.Matrix11 = color.G / 255f;
+				matrix.Matrix22 = color.B / 255f;
+				matrix.Matrix33 = color.A / 255f;
+				attributes = new ImageAttributes();
+				attributes.SetWrapMode(WrapMode.TileFlipXY);
+				attributes.SetColorMatrix(matrix);
+			}
+			System.Drawing.Rectangle src = new System.Drawing.Rectangle(source.X, source.Y, source.Width, source.Height);
+			device.Canvas.DrawImage(texture.Bitmap, corners, src, GraphicsUnit.Pixel, attributes);
+			if (attributes != plain)
+			{
+				attributes.Dispose();
+			}
+		}
+
+		static ImageAttributes plain = Plain();
+
+		static ImageAttributes Plain()
+		{
+			ImageAttributes attributes = new ImageAttributes();
+			attributes.SetWrapMode(WrapMode.TileFlipXY);
+			return attributes;
 		}
 
 		public void DrawString(SpriteFont spriteFont, string text, Vector2 position, Color color)
