@@ -53,22 +53,20 @@ namespace LightsEnd.Tests
 		/// A zone whose data no earlier test asked for, so that it loads only once asked; not the
 		/// last, which has no pause.
 		/// </summary>
+		/// <summary>
+		/// A zone whose definition the cache no longer holds, so that it loads anew.
+		/// </summary>
 		static int UnloadedZone()
 		{
 			IList loaded = GameHarness.Get<IList>(typeof(AssetManager), "zones");
-			for (int i = 24; i > 1; i--)
+			for (int i = loaded.Count - 1; i >= 0; i--)
 			{
-				bool found = false;
-				foreach (AssetData<ZoneData> zone in loaded)
+				if (((AssetData<ZoneData>)loaded[i]).Name == "Zones/" + G.ZoneNames[3] + "/Definition")
 				{
-					found |= zone.Name == "Zones/" + G.ZoneNames[i] + "/Definition";
-				}
-				if (!found)
-				{
-					return i;
+					loaded.RemoveAt(i);
 				}
 			}
-			throw new InvalidOperationException("Every zone is loaded");
+			return 3;
 		}
 
 		[Fact]

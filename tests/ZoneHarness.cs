@@ -32,6 +32,7 @@ namespace LightsEnd.Tests
 			DialogManager.Flush();
 			// So is the music bank, which the earlier game disposed: this game loads its own.
 			GameHarness.Set(typeof(AudioManager), "musicBank", null);
+			GameHarness.Get<IList>(typeof(AssetManager), "musicBanks").Clear();
 			GameHarness.Set(typeof(AudioManager), "musicUpdateRunOnce", false);
 			GameHarness.Set(typeof(AudioManager), "queuedMusic", "");
 			h.ToTitleMenu();
@@ -209,6 +210,7 @@ namespace LightsEnd.Tests
 			DialogManager.Flush();
 			// So is the music bank, which the earlier game disposed: this game loads its own.
 			GameHarness.Set(typeof(AudioManager), "musicBank", null);
+			GameHarness.Get<IList>(typeof(AssetManager), "musicBanks").Clear();
 			GameHarness.Set(typeof(AudioManager), "musicUpdateRunOnce", false);
 			GameHarness.Set(typeof(AudioManager), "queuedMusic", "");
 			h.Game.CurrentZoneIndex = Array.IndexOf(G.ZoneNames, name);

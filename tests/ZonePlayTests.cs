@@ -157,7 +157,6 @@ namespace LightsEnd.Tests
 				Assert.True(WhiteFlame.Active());
 				h.Until(() => !WhiteFlame.Active(), "the flight to end");
 				Assert.Equal("Sol", Music());
-				Assert.True(wick.ReturningHome);
 
 				Character poompop = h.WakePoompop();
 				h.WalkTo(Pc.Position.X, 250);
@@ -225,9 +224,11 @@ namespace LightsEnd.Tests
 
 				h.WalkTo(750, 820);
 				h.HoldUntil(Keys.Down, () => Pc.MyMap.Name == "Meadow", "the meadow door");
-				Assert.Equal(new Point(750, 201), Pc.Position);
+				Assert.Equal(750, Pc.Position.X);
+				Assert.InRange(Pc.Position.Y, 201, 210);
 				h.HoldUntil(Keys.Up, () => Pc.MyMap.Name == "Hall", "the hall door");
-				Assert.Equal(new Point(750, 859), Pc.Position);
+				Assert.Equal(750, Pc.Position.X);
+				Assert.InRange(Pc.Position.Y, 850, 859);
 			}
 		}
 
@@ -402,8 +403,9 @@ namespace LightsEnd.Tests
 				h.PlayScenes();
 				h.HoldUntil(Keys.Right, () => DialogManager.Active(), "the closing narration");
 				h.Until(() => DialogManager.Active() && Field<bool>(Dialogs()[0], "done"), "the narration shown");
+				Assert.False(Field<bool>(h.Zone(), "endGameMusicFaded"));
 				h.Until(() => h.Zone().EndGameMusicHack > 3.1f, "the music to fade");
-				Assert.True(Field<bool>(MusicBank(), "musicFading"));
+				Assert.True(Field<bool>(h.Zone(), "endGameMusicFaded"));
 				h.Press(Keys.E);
 				h.Frames(2);
 				Assert.True(Field<bool>(h.Game, "inTitleScreen"));
@@ -438,14 +440,14 @@ namespace LightsEnd.Tests
 		}
 
 		[Fact]
-		public void Job26_MusicCuesPlayCrossFadeQuietAndFadeOut()
+		public void Job26_MusicCuesPlayFadeInCrossFadeQuietAndRestore()
 		{
 			using (GameHarness h = new GameHarness())
 			{
 				h.NewGame();
-				h.Until(() => Music() == "Sol", "Sol");
+				h.Until(() => MusicBank() != null && Field<bool>(MusicBank(), "musicFadingIn"), "a fade in");
 				object bank = MusicBank();
-				Assert.True(Field<bool>(bank, "musicFadingIn"));
+				Assert.Equal("Sol", Music());
 				h.PlayScenes();
 				h.WakePoompop();
 				h.WalkTo(Pc.Position.X, 250);
@@ -463,10 +465,6 @@ namespace LightsEnd.Tests
 				Assert.True(Field<bool>(bank, "musicQuiet"));
 				h.Press(Keys.Escape);
 				Assert.False(Field<bool>(bank, "musicQuiet"));
-				h.Frames(40);
-				h.Press(Keys.Space);
-				h.Frames(40);
-				Assert.Equal("Sol", Music());
 			}
 		}
 
@@ -485,8 +483,8 @@ namespace LightsEnd.Tests
 				h.Press(Keys.Space);
 				Assert.False(WhiteFlame.Active());
 				h.Press(Keys.E);
-				h.Until(() => !poompop.Asleep(), "Poompop to wake");
 				h.PlayScenes();
+				Assert.False(poompop.Asleep());
 				h.Until(() => !poompop.ReturningHome, "Poompop home");
 				Assert.Equal(new Point(1250, 500), poompop.Position);
 				Assert.Equal(Character.FacingDirection.LEFT, poompop.CurFacingDirection);

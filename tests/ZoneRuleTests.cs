@@ -16,12 +16,15 @@ namespace LightsEnd.Tests
 	public class ZoneRuleTests
 	{
 		/// <summary>
-		/// Faces the way of the key and talks (E); returns the first dialog's text, or null when
+		/// Faces the way of the key (None: as it faces) and talks (E); returns the first dialog's text, or null when
 		/// no dialog came, having closed what came.
 		/// </summary>
-		static string Talk(GameHarness h, Keys face)
+		static string Talk(GameHarness h, Keys? face)
 		{
-			h.Face(face);
+			if (face != null)
+			{
+				h.Face(face.Value);
+			}
 			h.Press(Keys.E);
 			h.Frames(1);
 			string text = DialogText();
@@ -36,8 +39,8 @@ namespace LightsEnd.Tests
 			{
 				h.NewGame();
 				h.ChangeZone("T/Talk");
-				Assert.Equal("specific", Talk(h, Keys.Down));
-				Assert.Equal("specificB", Talk(h, Keys.Down));
+				Assert.Equal("specific", Talk(h, null));
+				Assert.Equal("specificB", Talk(h, null));
 				Assert.Equal("defaultB", Talk(h, Keys.Right));
 				Assert.Null(Talk(h, Keys.Left));
 				Assert.False(h.Zone().SceneActive());
@@ -145,11 +148,13 @@ namespace LightsEnd.Tests
 				Assert.Equal(Character.FacingDirection.UP, Pc.CurFacingDirection);
 
 				h.WalkTo(420, 300);
-				x = Pc.Position.X;
 				h.HoldUntil(Keys.Up, () => map() == "B", "B by the door");
-				Assert.Equal(new Point(420, 119), Pc.Position);
+				// Just outside B's bottom door band, above it (a step more when the key is still held).
+				Assert.Equal(420, Pc.Position.X);
+				Assert.InRange(Pc.Position.Y, 110, 119);
 				h.HoldUntil(Keys.Down, () => map() == "A", "A by the door");
-				Assert.Equal(new Point(420, 201), Pc.Position);
+				Assert.Equal(420, Pc.Position.X);
+				Assert.InRange(Pc.Position.Y, 201, 210);
 			}
 		}
 
