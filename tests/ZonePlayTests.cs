@@ -225,10 +225,10 @@ namespace LightsEnd.Tests
 				h.WalkTo(750, 820);
 				h.HoldUntil(Keys.Down, () => Pc.MyMap.Name == "Meadow", "the meadow door");
 				Assert.Equal(750, Pc.Position.X);
-				Assert.InRange(Pc.Position.Y, 201, 210);
+				Assert.Equal(201, Pc.Position.Y);
 				h.HoldUntil(Keys.Up, () => Pc.MyMap.Name == "Hall", "the hall door");
 				Assert.Equal(750, Pc.Position.X);
-				Assert.InRange(Pc.Position.Y, 850, 859);
+				Assert.Equal(859, Pc.Position.Y);
 			}
 		}
 

@@ -149,12 +149,12 @@ namespace LightsEnd.Tests
 
 				h.WalkTo(420, 300);
 				h.HoldUntil(Keys.Up, () => map() == "B", "B by the door");
-				// Just outside B's bottom door band, above it (a step more when the key is still held).
+				// Just outside B's bottom door band, above it.
 				Assert.Equal(420, Pc.Position.X);
-				Assert.InRange(Pc.Position.Y, 110, 119);
+				Assert.Equal(119, Pc.Position.Y);
 				h.HoldUntil(Keys.Down, () => map() == "A", "A by the door");
 				Assert.Equal(420, Pc.Position.X);
-				Assert.InRange(Pc.Position.Y, 201, 210);
+				Assert.Equal(201, Pc.Position.Y);
 			}
 		}
 

@@ -233,10 +233,17 @@ namespace LightsEnd
 				StartScene(stage.IntroScene);
 			}
 
+			// The player's map goes last, so that a player who crosses into another map is not
+			// driven twice in one frame.
+			Map current = GetCurrentMap();
 			foreach (Map map in maps)
 			{
-				map.Update(dt);
+				if (map != current)
+				{
+					map.Update(dt);
+				}
 			}
+			current.Update(dt);
 
 			if (UpdateScene(dt))
 			{
