@@ -85,18 +85,14 @@ namespace Microsoft.Xna.Framework.Audio
 
 		public bool IsPlaying { get; private set; }
 
-		public bool IsStopped { get; private set; }
-
 		public void Play()
 		{
 			IsPlaying = true;
-			IsStopped = false;
 		}
 
 		public void Stop(AudioStopOptions options)
 		{
 			IsPlaying = false;
-			IsStopped = true;
 		}
 
 		public void SetVariable(string name, float value)

@@ -1,5 +1,5 @@
-// Stand-in for XNA 3.1's Microsoft.Xna.Framework maths and value types: MathHelper, Point, Vector2,
-// Rectangle, Color and PlayerIndex, with only the members the game calls.
+// Stand-in for XNA 3.1's Microsoft.Xna.Framework value types: Point, Vector2, Rectangle,
+// Color and PlayerIndex, with only the members the game calls.
 using System;
 
 namespace Microsoft.Xna.Framework
@@ -10,16 +10,6 @@ namespace Microsoft.Xna.Framework
 		Two,
 		Three,
 		Four
-	}
-
-	public static class MathHelper
-	{
-		public const float TwoPi = (float)(Math.PI * 2);
-
-		public static float Clamp(float value, float min, float max)
-		{
-			return Math.Min(max, Math.Max(min, value));
-		}
 	}
 
 	public struct Point
