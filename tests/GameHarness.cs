@@ -33,6 +33,11 @@ namespace LightsEnd.Tests
 			// An earlier game's save, input commands and dialog stay in statics: a fresh process has none.
 			Set(typeof(Save), "zoneLoaded", 0);
 			DialogManager.Flush();
+			// The earlier game disposed its music bank: this game loads its own.
+			Set(typeof(AudioManager), "musicBank", null);
+			Get<IList>(typeof(AssetManager), "musicBanks").Clear();
+			Set(typeof(AudioManager), "musicUpdateRunOnce", false);
+			Set(typeof(AudioManager), "queuedMusic", "");
 			Get<IList>(typeof(InputManager), "activatedCommands").Clear();
 			Get<IList>(typeof(InputManager), "savedCommands").Clear();
 			Guide.IsTrialMode = true;

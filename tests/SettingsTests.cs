@@ -151,9 +151,9 @@ namespace LightsEnd.Tests
 			{
 				G.EnableSound = false;
 				int banks = GameHarness.Get<IList>(typeof(AudioManager), "sfxBanks").Count;
-				Cue music = StartTests.Music();
 				using (GameHarness h = new GameHarness())
 				{
+					Cue music = StartTests.Music();
 					ToMenu(h);
 					Assert.Equal(banks, GameHarness.Get<IList>(typeof(AudioManager), "sfxBanks").Count);
 					Assert.Same(music, StartTests.Music());

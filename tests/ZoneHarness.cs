@@ -28,13 +28,6 @@ namespace LightsEnd.Tests
 		/// </summary>
 		public static void NewGame(this GameHarness h)
 		{
-			// A dialog left open by an earlier game stays in the static list: a fresh process has none.
-			DialogManager.Flush();
-			// So is the music bank, which the earlier game disposed: this game loads its own.
-			GameHarness.Set(typeof(AudioManager), "musicBank", null);
-			GameHarness.Get<IList>(typeof(AssetManager), "musicBanks").Clear();
-			GameHarness.Set(typeof(AudioManager), "musicUpdateRunOnce", false);
-			GameHarness.Set(typeof(AudioManager), "queuedMusic", "");
 			h.ToTitleMenu();
 			h.Press(Keys.Enter);
 			h.Until(() => h.Zone() != null && h.Zone().Presentable(), "01_Intro");
@@ -49,7 +42,7 @@ namespace LightsEnd.Tests
 			DateTime end = DateTime.Now.AddSeconds(30);
 			while (h.Zone() != null && (DialogManager.Active() || h.Zone().SceneActive() || WhiteFlame.Active()))
 			{
-				Assert.True(DateTime.Now < end, "Scene stuck: dialog " + DialogText() + ", waiting on " + Field<object>(h.Zone(), "waitEntry") + ", flame " + WhiteFlame.Active());
+				Assert.True(DateTime.Now < end, "Scene stuck: dialog " + DialogText() + ", waiting on " + GameHarness.Get<object>(h.Zone(), "waitEntry") + ", flame " + WhiteFlame.Active());
 				if (DialogManager.Active())
 				{
 					h.Press(Keys.Q);
@@ -208,11 +201,6 @@ namespace LightsEnd.Tests
 		public static Zone ChangeZone(this GameHarness h, string name)
 		{
 			DialogManager.Flush();
-			// So is the music bank, which the earlier game disposed: this game loads its own.
-			GameHarness.Set(typeof(AudioManager), "musicBank", null);
-			GameHarness.Get<IList>(typeof(AssetManager), "musicBanks").Clear();
-			GameHarness.Set(typeof(AudioManager), "musicUpdateRunOnce", false);
-			GameHarness.Set(typeof(AudioManager), "queuedMusic", "");
 			h.Game.CurrentZoneIndex = Array.IndexOf(G.ZoneNames, name);
 			h.Game.CurZone = new Zone(name, false);
 			h.Game.NextZone = null;
@@ -230,11 +218,6 @@ namespace LightsEnd.Tests
 			object music = GameHarness.Get<object>(bank, "Asset");
 			object cue = GameHarness.Get<object>(music, "nextMusicCue") ?? GameHarness.Get<object>(music, "musicCue");
 			return cue == null ? null : (string)cue.GetType().GetProperty("Name").GetValue(cue, null);
-		}
-
-		public static T Field<T>(object obj, string name)
-		{
-			return GameHarness.Get<T>(obj, name);
 		}
 
 		/// <summary>

@@ -15,12 +15,12 @@ namespace LightsEnd.Tests
 	{
 		static string Anim(Animatable a)
 		{
-			return Field<AnimData>(a, "curAnim").Name;
+			return GameHarness.Get<AnimData>(a, "curAnim").Name;
 		}
 
 		static object MusicBank()
 		{
-			return Field<object>(Field<object>(typeof(AudioManager), "musicBank"), "Asset");
+			return GameHarness.Get<object>(GameHarness.Get<object>(typeof(AudioManager), "musicBank"), "Asset");
 		}
 
 		[Fact]
@@ -66,10 +66,10 @@ namespace LightsEnd.Tests
 				Character crystal = h.ToCrystal();
 				h.Press(Keys.E);
 				object entry = Dialogs()[0];
-				Assert.Same(crystal, Field<Character>(entry, "SpeakingCharacter"));
-				Assert.Equal("Characters/Crystal/Calm", Field<AssetData<Microsoft.Xna.Framework.Graphics.Texture2D>>(entry, "PortraitTexture").Name);
+				Assert.Same(crystal, GameHarness.Get<Character>(entry, "SpeakingCharacter"));
+				Assert.Equal("Characters/Crystal/Calm", GameHarness.Get<AssetData<Microsoft.Xna.Framework.Graphics.Texture2D>>(entry, "PortraitTexture").Name);
 				Func<int> shown = () => (int)entry.GetType().GetMethod("GetNumDisplayCharacters", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(entry, null);
-				int total = Field<int>(entry, "NumTextCharacters");
+				int total = GameHarness.Get<int>(entry, "NumTextCharacters");
 				h.Until(() => shown() > 0, "the text to show");
 				int first = shown();
 				h.Frames(2);
@@ -78,7 +78,7 @@ namespace LightsEnd.Tests
 				Assert.Equal(total, shown());
 				h.Press(Keys.E);
 				h.Frames(1);
-				Assert.Equal("Wick", Field<Character>(Dialogs()[0], "SpeakingCharacter").Name);
+				Assert.Equal("Wick", GameHarness.Get<Character>(Dialogs()[0], "SpeakingCharacter").Name);
 				h.PlayScenes();
 				Assert.True(Pc.CheckFlag("met_crystal"));
 				Assert.Equal(new Point(490, 720), crystal.Position);
@@ -99,16 +99,16 @@ namespace LightsEnd.Tests
 				h.Until(() => Dialogs().Count > 0, "the narration");
 				object entry = Dialogs()[0];
 				Assert.Equal("GodDialogEntry", entry.GetType().Name);
-				float t0 = Field<float>(entry, "ticker");
+				float t0 = GameHarness.Get<float>(entry, "ticker");
 				h.Frames(10);
-				float plain = Field<float>(entry, "ticker") - t0;
+				float plain = GameHarness.Get<float>(entry, "ticker") - t0;
 				h.Hold(Keys.Q, 10);
-				float held = Field<float>(entry, "ticker") - t0 - plain;
+				float held = GameHarness.Get<float>(entry, "ticker") - t0 - plain;
 				Assert.True(held > plain * 1.8f, "held " + held + " plain " + plain);
 				Assert.False((bool)entry.GetType().GetMethod("Done").Invoke(entry, null));
-				h.Until(() => Field<bool>(entry, "done"), "all lines");
+				h.Until(() => GameHarness.Get<bool>(entry, "done"), "all lines");
 				h.Frames(1);
-				int lines = Field<System.Collections.Generic.List<string>>(entry, "Lines").Count;
+				int lines = GameHarness.Get<System.Collections.Generic.List<string>>(entry, "Lines").Count;
 				Assert.Equal(new Point(G.ScreenWidth / 2, 100 + 60 * lines + 50), h.Game.AButton.Position);
 				h.Press(Keys.E);
 				h.Frames(1);
@@ -271,8 +271,8 @@ namespace LightsEnd.Tests
 						h.Press(Keys.E);
 					}
 					quake = Math.Max(quake, Math.Abs(z.EarthquakeOffset.X) + Math.Abs(z.EarthquakeOffset.Y));
-					blur = Math.Max(blur, Field<float>(z, "blur"));
-					flash = Math.Max(flash, Field<float>(z, "flash"));
+					blur = Math.Max(blur, GameHarness.Get<float>(z, "blur"));
+					flash = Math.Max(flash, GameHarness.Get<float>(z, "flash"));
 					idol |= z.IntroIdol;
 					return !z.SceneActive() && !DialogManager.Active();
 				}, "the intro");
@@ -282,7 +282,7 @@ namespace LightsEnd.Tests
 				Assert.True(idol);
 				Assert.False(z.IntroIdol || z.FlameIsStatue);
 				Assert.Equal(Vector2.Zero, z.EarthquakeOffset);
-				Assert.Equal(1, Field<float>(z, "brightness"));
+				Assert.Equal(1, GameHarness.Get<float>(z, "brightness"));
 				Assert.True(z.FindProp("Statue").Sticky);
 				Assert.True(z.InteractionsEnabled);
 				Assert.Equal(new Point(300, 540), Pc.Position);
@@ -326,15 +326,15 @@ namespace LightsEnd.Tests
 				Assert.Equal(2, h.Game.CurrentZoneIndex);
 				h.Until(() => h.Game.NextZone != null, "03 preloading");
 				Assert.Equal("03_FindTheBook", ZoneName(h.Game.NextZone));
-				Assert.True(Field<bool>(h.Game.NextZone, "preload"));
+				Assert.True(GameHarness.Get<bool>(h.Game.NextZone, "preload"));
 
 				h.Game.CurZone = new Zone("T/Fresh", false);
 				h.Frames(1);
 				Assert.False(h.Zone().Presentable());
-				Assert.True(Field<bool>(h.Game, "inLoadingScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "inLoadingScreen"));
 				h.Until(() => h.Zone().Presentable(), "T/Fresh");
 				h.Frames(1);
-				Assert.False(Field<bool>(h.Game, "inLoadingScreen"));
+				Assert.False(GameHarness.Get<bool>(h.Game, "inLoadingScreen"));
 			}
 		}
 
@@ -350,8 +350,8 @@ namespace LightsEnd.Tests
 				h.Press(Keys.Down);
 				h.Press(Keys.Enter);
 				h.Press(Keys.Enter);
-				h.Until(() => Field<bool>(h.Game, "saveFileLoaded"), "the save to be read");
-				Assert.Equal(2, Field<int>(h.Game, "continueZone"));
+				h.Until(() => GameHarness.Get<bool>(h.Game, "saveFileLoaded"), "the save to be read");
+				Assert.Equal(2, GameHarness.Get<int>(h.Game, "continueZone"));
 				h.Press(Keys.Enter);
 				Assert.Equal(2, h.Game.CurrentZoneIndex);
 				Assert.Equal("02_CrystalLectured", ZoneName(h.Zone()));
@@ -365,31 +365,31 @@ namespace LightsEnd.Tests
 			{
 				h.IntroPlayed();
 				h.Press(Keys.F1);
-				Assert.True(Field<bool>(h.Game, "pauseScreen"));
-				Assert.True(Field<bool>(MusicBank(), "musicQuiet"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "pauseScreen"));
+				Assert.True(GameHarness.Get<bool>(MusicBank(), "musicQuiet"));
 				Point p = Pc.Position;
 				h.Hold(Keys.Right, 5);
 				Assert.Equal(p, Pc.Position);
 				h.Press(Keys.Escape);
-				Assert.False(Field<bool>(h.Game, "pauseScreen"));
-				Assert.False(Field<bool>(MusicBank(), "musicQuiet"));
+				Assert.False(GameHarness.Get<bool>(h.Game, "pauseScreen"));
+				Assert.False(GameHarness.Get<bool>(MusicBank(), "musicQuiet"));
 				h.Press(Keys.F1);
 				h.Press(Keys.Down);
 				h.Press(Keys.Enter);
-				Assert.True(Field<bool>(h.Game, "pauseWarningScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "pauseWarningScreen"));
 				h.Press(Keys.Escape);
-				Assert.True(Field<bool>(h.Game, "pauseScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "pauseScreen"));
 				h.Press(Keys.Enter);
 				h.Press(Keys.Enter);
-				Assert.True(Field<bool>(h.Game, "inTitleScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "inTitleScreen"));
 				Assert.Null(h.Zone());
 
-				h.Until(() => Field<bool>(h.Game, "saveFileLoaded"), "the title menu");
+				h.Until(() => GameHarness.Get<bool>(h.Game, "saveFileLoaded"), "the title menu");
 				h.Press(Keys.Enter);
 				h.Until(() => h.Zone() != null && h.Zone().Presentable(), "01_Intro");
 				h.ChangeZone("25_Resolution");
 				h.Press(Keys.F1);
-				Assert.False(Field<bool>(h.Game, "pauseScreen"));
+				Assert.False(GameHarness.Get<bool>(h.Game, "pauseScreen"));
 			}
 		}
 
@@ -402,13 +402,13 @@ namespace LightsEnd.Tests
 				h.ChangeZone("25_Resolution");
 				h.PlayScenes();
 				h.HoldUntil(Keys.Right, () => DialogManager.Active(), "the closing narration");
-				h.Until(() => DialogManager.Active() && Field<bool>(Dialogs()[0], "done"), "the narration shown");
-				Assert.False(Field<bool>(h.Zone(), "endGameMusicFaded"));
+				h.Until(() => DialogManager.Active() && GameHarness.Get<bool>(Dialogs()[0], "done"), "the narration shown");
+				Assert.False(GameHarness.Get<bool>(h.Zone(), "endGameMusicFaded"));
 				h.Until(() => h.Zone().EndGameMusicHack > 3.1f, "the music to fade");
-				Assert.True(Field<bool>(h.Zone(), "endGameMusicFaded"));
+				Assert.True(GameHarness.Get<bool>(h.Zone(), "endGameMusicFaded"));
 				h.Press(Keys.E);
 				h.Frames(2);
-				Assert.True(Field<bool>(h.Game, "inTitleScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "inTitleScreen"));
 				Assert.Null(h.Zone());
 			}
 		}
@@ -430,11 +430,11 @@ namespace LightsEnd.Tests
 				h.Press(Keys.E);
 				h.PlayScenes();
 				h.Frames(2);
-				Assert.True(Field<bool>(h.Game, "purchaseScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "purchaseScreen"));
 				Assert.True(h.Game.ZonePurchase);
 				h.Press(Keys.Escape);
-				Assert.False(Field<bool>(h.Game, "purchaseScreen"));
-				Assert.True(Field<bool>(h.Game, "inTitleScreen"));
+				Assert.False(GameHarness.Get<bool>(h.Game, "purchaseScreen"));
+				Assert.True(GameHarness.Get<bool>(h.Game, "inTitleScreen"));
 				Assert.Null(h.Zone());
 			}
 		}
@@ -445,7 +445,7 @@ namespace LightsEnd.Tests
 			using (GameHarness h = new GameHarness())
 			{
 				h.NewGame();
-				h.Until(() => MusicBank() != null && Field<bool>(MusicBank(), "musicFadingIn"), "a fade in");
+				h.Until(() => MusicBank() != null && GameHarness.Get<bool>(MusicBank(), "musicFadingIn"), "a fade in");
 				object bank = MusicBank();
 				Assert.Equal("Sol", Music());
 				h.PlayScenes();
@@ -454,17 +454,17 @@ namespace LightsEnd.Tests
 				h.WalkTo(1190, 250);
 				h.WalkTo(1190, 500);
 				h.WalkUntilBlocked(Keys.Right);
-				Microsoft.Xna.Framework.Audio.Cue sol = Field<Microsoft.Xna.Framework.Audio.Cue>(bank, "musicCue");
+				Microsoft.Xna.Framework.Audio.Cue sol = GameHarness.Get<Microsoft.Xna.Framework.Audio.Cue>(bank, "musicCue");
 				h.Press(Keys.Space);
-				Assert.True(Field<bool>(bank, "musicFading"));
-				Assert.Equal("Poompop", Field<Microsoft.Xna.Framework.Audio.Cue>(bank, "nextMusicCue").Name);
+				Assert.True(GameHarness.Get<bool>(bank, "musicFading"));
+				Assert.Equal("Poompop", GameHarness.Get<Microsoft.Xna.Framework.Audio.Cue>(bank, "nextMusicCue").Name);
 				h.Frames(40);
-				Assert.Equal("Poompop", Field<Microsoft.Xna.Framework.Audio.Cue>(bank, "musicCue").Name);
+				Assert.Equal("Poompop", GameHarness.Get<Microsoft.Xna.Framework.Audio.Cue>(bank, "musicCue").Name);
 				Assert.False(sol.IsPlaying);
 				h.Press(Keys.F1);
-				Assert.True(Field<bool>(bank, "musicQuiet"));
+				Assert.True(GameHarness.Get<bool>(bank, "musicQuiet"));
 				h.Press(Keys.Escape);
-				Assert.False(Field<bool>(bank, "musicQuiet"));
+				Assert.False(GameHarness.Get<bool>(bank, "musicQuiet"));
 			}
 		}
 

@@ -120,7 +120,7 @@ namespace LightsEnd.Tests
 				Assert.Equal(300, Pc.Position.Y);
 				Assert.True(Pc.Position.X < 0);
 				Assert.Equal(Character.FacingDirection.RIGHT, Pc.CurFacingDirection);
-				h.Until(() => !Field<bool>(Pc, "landing"), "the landing");
+				h.Until(() => !GameHarness.Get<bool>(Pc, "landing"), "the landing");
 				Assert.True(Pc.LeftEdgeX() > 4);
 
 				h.WalkTo(250, 300);
@@ -128,7 +128,7 @@ namespace LightsEnd.Tests
 				h.HoldUntil(Keys.Down, () => map() == "A", "A by the bottom edge");
 				Assert.Equal(x, Pc.Position.X);
 				Assert.True(Pc.Position.Y < 0);
-				h.Until(() => !Field<bool>(Pc, "landing"), "the landing");
+				h.Until(() => !GameHarness.Get<bool>(Pc, "landing"), "the landing");
 				Assert.Equal(Character.FacingDirection.DOWN, Pc.CurFacingDirection);
 
 				h.WalkTo(250, 150);
@@ -136,7 +136,7 @@ namespace LightsEnd.Tests
 				h.HoldUntil(Keys.Left, () => map() == "B", "B by the left edge");
 				Assert.Equal(y, Pc.Position.Y);
 				Assert.True(Pc.Position.X > 511);
-				h.Until(() => !Field<bool>(Pc, "landing"), "the landing");
+				h.Until(() => !GameHarness.Get<bool>(Pc, "landing"), "the landing");
 				Assert.Equal(Character.FacingDirection.LEFT, Pc.CurFacingDirection);
 
 				h.WalkTo(300, 250);
@@ -144,7 +144,7 @@ namespace LightsEnd.Tests
 				h.HoldUntil(Keys.Up, () => map() == "A", "A by the top edge");
 				Assert.Equal(x, Pc.Position.X);
 				Assert.True(Pc.Position.Y > 511);
-				h.Until(() => !Field<bool>(Pc, "landing"), "the landing");
+				h.Until(() => !GameHarness.Get<bool>(Pc, "landing"), "the landing");
 				Assert.Equal(Character.FacingDirection.UP, Pc.CurFacingDirection);
 
 				h.WalkTo(420, 300);
