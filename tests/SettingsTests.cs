@@ -50,10 +50,6 @@ namespace LightsEnd.Tests
 		}
 
 		/// <summary>
-		/// A zone whose data no earlier test asked for, so that it loads only once asked; not the
-		/// last, which has no pause.
-		/// </summary>
-		/// <summary>
 		/// A zone whose definition the cache no longer holds, so that it loads anew.
 		/// </summary>
 		static int UnloadedZone()

@@ -104,8 +104,11 @@ namespace LightsEnd.Tests
 			using (GameHarness h = new GameHarness())
 			{
 				h.Until(() => !GameHarness.Get<bool>(h.Game, "inSysabex"), "the title");
-				h.Press(Keys.Enter);
+				// The press that picks the player, still held, leaves the welcome up.
+				Keyboard.Press(Keys.Enter);
 				h.Until(() => GameHarness.Get<bool>(h.Game, "saveFileLoaded"), "the save to be looked for");
+				h.Frames(5);
+				Keyboard.Release(Keys.Enter);
 				h.Press(Keys.Down);
 				h.Frames(30);
 				Assert.True(GameHarness.Get<bool>(h.Game, "trialWelcome"));

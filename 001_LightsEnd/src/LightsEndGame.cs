@@ -404,7 +404,7 @@ namespace LightsEnd
 			
 			if (IsTrialMode() && trialWelcome)
 			{
-				if (InputManager.CommandPressed(InputManager.InputCommand.MenuOK) || InputManager.CommandPressed(InputManager.InputCommand.MenuCancel))
+				if (InputManager.CommandTriggered(InputManager.InputCommand.MenuOK) || InputManager.CommandTriggered(InputManager.InputCommand.MenuCancel))
 				{
 					trialWelcome = false;	
 				}

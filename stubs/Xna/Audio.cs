@@ -1,15 +1,12 @@
 // Stand-in for XNA 3.1's Microsoft.Xna.Framework.Audio (XACT): there is no sound card and no audio
-// file here. Engines and banks read nothing; a cue keeps its name, whether it plays, and its
-// variables.
+// file here. Engines and banks read nothing; a cue keeps its name and whether it plays.
 using System;
-using System.Collections.Generic;
 
 namespace Microsoft.Xna.Framework.Audio
 {
 	public enum AudioStopOptions
 	{
-		AsAuthored,
-		Immediate
+		AsAuthored
 	}
 
 	/// <summary>
@@ -74,8 +71,6 @@ namespace Microsoft.Xna.Framework.Audio
 
 	public class Cue : IDisposable
 	{
-		Dictionary<string, float> variables = new Dictionary<string, float>();
-
 		internal Cue(string name)
 		{
 			Name = name;
@@ -95,19 +90,11 @@ namespace Microsoft.Xna.Framework.Audio
 			IsPlaying = false;
 		}
 
+		/// <summary>
+		/// With no sound, a variable (the volume) changes nothing.
+		/// </summary>
 		public void SetVariable(string name, float value)
 		{
-			variables[name] = value;
-		}
-
-		/// <summary>
-		/// A variable never set reads 0.
-		/// </summary>
-		public float GetVariable(string name)
-		{
-			float value;
-			variables.TryGetValue(name, out value);
-			return value;
 		}
 
 		public void Dispose()

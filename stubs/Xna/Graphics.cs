@@ -384,16 +384,11 @@ namespace Microsoft.Xna.Framework.Graphics
 
 	public class EffectParameter
 	{
-		float value;
-
+		/// <summary>
+		/// With no shaders, a parameter changes nothing.
+		/// </summary>
 		public void SetValue(float value)
 		{
-			this.value = value;
-		}
-
-		public float GetValueSingle()
-		{
-			return value;
 		}
 	}
 
