@@ -295,19 +295,6 @@ namespace LightsEnd.Tests
 			}
 		}
 
-		/// <summary>
-		/// Through the hall to the Onward trigger, whose scene saves and leads on to 02.
-		/// </summary>
-		static void Onward(GameHarness h)
-		{
-			h.IntroPlayed();
-			h.ToHall();
-			h.WalkTo(300, 220);
-			h.WalkTo(1390, 220);
-			Assert.True(h.Zone().SceneActive());
-			h.PlayScenes();
-		}
-
 		[Fact]
 		public void Job21_NewZoneLoadsThenPreloadsTheNextAndShowsLoading()
 		{
@@ -338,23 +325,35 @@ namespace LightsEnd.Tests
 			}
 		}
 
+		/// <summary>
+		/// Continue from a save of 03 skips that zone's own save and plays the zone's music; its Onward
+		/// trigger leads into 04, whose intro saves 4, and Continue then starts 04.
+		/// </summary>
 		[Fact]
-		public void Job22_SaveSceneWritesZoneIndexAndContinueStartsIt()
+		public void Job22_EachZoneSavesItsIndexAsItBeginsAndContinueStartsIt()
 		{
 			using (GameHarness h = new GameHarness())
 			{
-				Onward(h);
+				GameHarness.WriteSave(3);
+				h.ToTitleMenu();
+				h.Press(Keys.Enter);
+				h.Until(() => h.Zone() != null && h.Zone().Presentable(), "03");
+				h.PlayScenes();
+				Assert.Equal("03_FindTheBook", ZoneName(h.Zone()));
+				Assert.Equal("Sol", Music());
+				h.HoldUntil(Keys.Right, () => ZoneName(h.Zone()) == "04_WitchDance1", "04");
 				h.Until(() => Save.GameJustSaved, "Game saved");
-				Assert.Equal(new byte[] { 2 }, File.ReadAllBytes("SavedGames/LightsEnd/save.sav"));
+				Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(GameHarness.SavePath));
+				h.PlayScenes();
 				h.Press(Keys.F1);
 				h.Press(Keys.Down);
 				h.Press(Keys.Enter);
 				h.Press(Keys.Enter);
 				h.Until(() => GameHarness.Get<bool>(h.Game, "saveFileLoaded"), "the save to be read");
-				Assert.Equal(2, GameHarness.Get<int>(h.Game, "continueZone"));
+				Assert.Equal(4, GameHarness.Get<int>(h.Game, "continueZone"));
 				h.Press(Keys.Enter);
-				Assert.Equal(2, h.Game.CurrentZoneIndex);
-				Assert.Equal("02_CrystalLectured", ZoneName(h.Zone()));
+				Assert.Equal(4, h.Game.CurrentZoneIndex);
+				Assert.Equal("04_WitchDance1", ZoneName(h.Zone()));
 			}
 		}
 
