@@ -69,33 +69,27 @@ namespace LightsEnd.Tests
 			}
 		}
 
+		/// <summary>
+		/// The cursor starts on the first item, Up wraps it to the last, and Down back to the first.
+		/// </summary>
+		static void AssertWraps(bool trial, int save, int first, int last)
+		{
+			using (GameHarness h = Menu(trial, save))
+			{
+				Assert.Equal(first, Cursor(h));
+				h.Press(Keys.Up);
+				Assert.Equal(last, Cursor(h));
+				h.Press(Keys.Down);
+				Assert.Equal(first, Cursor(h));
+			}
+		}
+
 		[Fact]
 		public void MenuWrapsOverContinueOnlyWithASaveAndOverPurchaseOnlyInTrial()
 		{
-			using (GameHarness h = Menu(true, 3))
-			{
-				Assert.Equal(0, Cursor(h));
-				h.Press(Keys.Up);
-				Assert.Equal(4, Cursor(h));
-				h.Press(Keys.Down);
-				Assert.Equal(0, Cursor(h));
-			}
-			using (GameHarness h = Menu(false, 0))
-			{
-				Assert.Equal(1, Cursor(h));
-				h.Press(Keys.Up);
-				Assert.Equal(3, Cursor(h));
-				h.Press(Keys.Down);
-				Assert.Equal(1, Cursor(h));
-			}
-			using (GameHarness h = Menu(false, 3))
-			{
-				Assert.Equal(0, Cursor(h));
-				h.Press(Keys.Up);
-				Assert.Equal(3, Cursor(h));
-				h.Press(Keys.Down);
-				Assert.Equal(0, Cursor(h));
-			}
+			AssertWraps(true, 3, 0, 4);
+			AssertWraps(false, 0, 1, 3);
+			AssertWraps(false, 3, 0, 3);
 		}
 
 		[Fact]

@@ -1,6 +1,8 @@
 // Stand-in for XNA 3.1's Microsoft.Xna.Framework.Audio (XACT): there is no sound card and no audio
-// file here. Engines and banks read nothing; a cue keeps its name and whether it plays.
+// file here. Engines and banks read nothing; a cue keeps its name, whether it plays, and its
+// variables.
 using System;
+using System.Collections.Generic;
 
 namespace Microsoft.Xna.Framework.Audio
 {
@@ -71,6 +73,8 @@ namespace Microsoft.Xna.Framework.Audio
 
 	public class Cue : IDisposable
 	{
+		Dictionary<string, float> variables = new Dictionary<string, float>();
+
 		internal Cue(string name)
 		{
 			Name = name;
@@ -90,11 +94,9 @@ namespace Microsoft.Xna.Framework.Audio
 			IsPlaying = false;
 		}
 
-		/// <summary>
-		/// With no sound, a variable (the volume) changes nothing.
-		/// </summary>
 		public void SetVariable(string name, float value)
 		{
+			variables[name] = value;
 		}
 
 		public void Dispose()

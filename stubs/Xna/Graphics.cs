@@ -384,11 +384,11 @@ namespace Microsoft.Xna.Framework.Graphics
 
 	public class EffectParameter
 	{
-		/// <summary>
-		/// With no shaders, a parameter changes nothing.
-		/// </summary>
+		float value;
+
 		public void SetValue(float value)
 		{
+			this.value = value;
 		}
 	}
 
