@@ -1,3 +1,4 @@
+using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.GamerServices;
@@ -24,6 +25,10 @@ namespace LightsEnd.Tests
 			{
 				h.Frames(30);
 				Assert.True(GameHarness.Get<bool>(h.Game, "inSysabex"));
+				// A frame of over a second, such as a loading hitch, counts whole, up to Update's cap.
+				float progress = GameHarness.Get<float>(h.Game, "sysabexProgress");
+				h.Game.Tick(TimeSpan.FromMilliseconds(1010));
+				Assert.Equal(progress + 1f / 30f, GameHarness.Get<float>(h.Game, "sysabexProgress"), 4);
 				h.Until(() => !GameHarness.Get<bool>(h.Game, "inSysabex"), "the title");
 				Assert.True(GameHarness.Get<float>(h.Game, "sysabexProgress") > 2.0f);
 				Assert.True(Fonts.Loaded());

@@ -337,7 +337,7 @@ namespace LightsEnd.Tests
 				GameHarness.WriteSave(3);
 				h.ToTitleMenu();
 				h.Press(Keys.Enter);
-				h.Until(() => h.Zone() != null && h.Zone().Presentable(), "03");
+				h.Until(() => h.Zone() != null && GameHarness.Get<bool>(h.Zone(), "started"), "03");
 				h.PlayScenes();
 				Assert.Equal("03_FindTheBook", ZoneName(h.Zone()));
 				Assert.Equal("Sol", Music());
@@ -354,6 +354,21 @@ namespace LightsEnd.Tests
 				h.Press(Keys.Enter);
 				Assert.Equal(4, h.Game.CurrentZoneIndex);
 				Assert.Equal("04_WitchDance1", ZoneName(h.Zone()));
+
+				// A save that can't be written, the file being held open elsewhere, ends without
+				// the "Saving" notice staying up, and the next save is written.
+				h.Until(() => GameHarness.Get<bool>(h.Zone(), "started"), "04");
+				h.PlayScenes();
+				using (File.Open(GameHarness.SavePath, FileMode.Open, FileAccess.Read, FileShare.None))
+				{
+					Save.RequestSave();
+					h.Frames(1);
+					h.Until(() => !GameHarness.Get<bool>(typeof(Save), "requestThreadSave") && !Save.Saving, "the save to fail");
+				}
+				File.Delete(GameHarness.SavePath);
+				Save.RequestSave();
+				h.Until(() => File.Exists(GameHarness.SavePath) && !Save.Saving && Save.GameJustSaved, "the next save");
+				Assert.Equal(new byte[] { 4 }, File.ReadAllBytes(GameHarness.SavePath));
 			}
 		}
 
@@ -464,6 +479,24 @@ namespace LightsEnd.Tests
 				Assert.True(GameHarness.Get<bool>(bank, "musicQuiet"));
 				h.Press(Keys.Escape);
 				Assert.False(GameHarness.Get<bool>(bank, "musicQuiet"));
+
+				// Music switched without fading during a fade-out plays on after that fade's time.
+				AudioManager.FadeMusic(1f);
+				h.Frames(5);
+				AudioManager.PlayMusic("Sol", false, 0f);
+				h.Frames(40);
+				Assert.Equal("Sol", Music());
+				Assert.True(GameHarness.Get<Microsoft.Xna.Framework.Audio.Cue>(bank, "musicCue").IsPlaying);
+				// Stopping the music ends a fade-out or a fade-in with it.
+				AudioManager.FadeMusic(1f);
+				h.Frames(5);
+				AudioManager.StopMusic();
+				h.Frames(2);
+				AudioManager.PlayMusic("Title", false, 1f);
+				h.Frames(5);
+				AudioManager.StopMusic();
+				h.Frames(2);
+				Assert.Null(Music());
 			}
 		}
 

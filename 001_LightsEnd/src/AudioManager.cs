@@ -309,6 +309,7 @@ namespace LightsEnd
       }
       catch (NoAudioHardwareException e)
       {
+        AudioManager.AudioLoadingFlag = false;
         Invalidate();
       }
     }
@@ -395,6 +396,9 @@ namespace LightsEnd
         if (newMusic != null)
         {
           StopMusic();
+          if (nextMusicCue != null)
+            nextMusicCue.Dispose();
+          nextMusicCue = null;
         musicCue = newMusic;
         if (fadeInTime > 0)
         {
@@ -408,6 +412,8 @@ namespace LightsEnd
      }
       else //Set up the next music cue to prepare for a fade
       {
+        if (nextMusicCue != null)
+          nextMusicCue.Dispose();
         nextMusicCue = GetCue(cueName);
         nextMusicFadeInDuration = fadeInTime;
         if (nextMusicCue != null)
@@ -423,6 +429,9 @@ namespace LightsEnd
         musicCue.Dispose();
         musicCue = null;
       }
+      // A fade in or out ends with the cue it was fading.
+      musicFading = false;
+      musicFadingIn = false;
     }
 
     public void QuietVolume()
@@ -470,6 +479,8 @@ namespace LightsEnd
     public override void Dispose()
     {
       StopMusic();
+      if (nextMusicCue != null)
+        nextMusicCue.Dispose();
       base.Dispose();
     }
 

@@ -1773,6 +1773,8 @@ public class Character : Animatable
                 rotFixData.Status = JustFixedColWithRotStatus.NO;
                 return start;
             }
+            // Pulled back all the way with no direction found: the character stays put.
+            return start;
         }
         catch (Map.CollisionAssetNotLoaded)
         {

@@ -239,12 +239,12 @@ namespace LightsEnd
                     LightsEndGame obj = LightsEndGame.Get();
 
 					// The A prompt is drawn through the alpha effect, so the batch is ended and
-					// restarted in Deferred mode to apply it, then restarted plain for later
+					// restarted in Immediate mode to apply it, then restarted plain for later
 					// drawing.
 					if (obj.AButton.Loaded() && obj.AlphaEffect.Asset != null && obj.CurrentZoneIndex != 25)
 					{
 						spriteBatch.End();
-						spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None);
+						spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.None);
 						// Prompt fades in over 0.3 s once all lines are shown.
 						float alpha = (ticker - secondsPerLine * Lines.Count) / 0.3f;
 						alpha = Math.Min(1.0f, Math.Max(0.0f, alpha));

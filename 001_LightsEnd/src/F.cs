@@ -19,9 +19,8 @@ namespace LightsEnd
 		public static float GetDT(GameTime gameTime)
 		{
 			TimeSpan elapsed = gameTime.ElapsedRealTime;
-			// Only the Milliseconds component of the span is used, so a frame under 1 ms reports
-			// 0.001 s to keep 1/dt finite, and whole seconds are dropped.
-			float seconds = (elapsed.Milliseconds == 0 ? 0.001f : gameTime.ElapsedRealTime.Milliseconds) / 1000.0f;
+			// A frame under 1 ms reports 0.001 s to keep 1/dt finite.
+			float seconds = (elapsed.TotalMilliseconds < 1 ? 0.001f : (float)gameTime.ElapsedRealTime.TotalSeconds);
 			return seconds;
 		}
 

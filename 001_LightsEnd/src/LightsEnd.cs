@@ -224,10 +224,10 @@ namespace LightsEnd
             if ( Flash > 0 && g.FlashEffect.Asset != null )
             {
                 // The batch is restarted so the effect pass applies to this one sprite only. The
-                // pass is wrapped around the draw, and ending the batch flushes it while the pass
-                // is active.
+                // pass is wrapped around the draw, and the Immediate batch draws the sprite while
+                // the pass is active.
                 spriteBatch.End();
-                spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None );
+                spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.None );
 
                 // Flash values outside 0..1 are clamped. Any value above 0 turns the effect on.
                 float flashAmount = Math.Min( 1.0f, Math.Max( 0.0f, Flash ) );
@@ -248,7 +248,7 @@ namespace LightsEnd
             else if ( WhiteAlpha >= 0.0f && g.WhiteAlphaEffect.Asset != null )
             {
                 spriteBatch.End();
-                spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None );
+                spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.None );
 
                 float whiteAlpha = Math.Min( 1.0f, Math.Max( 0.0f, WhiteAlpha ) );
 
@@ -751,7 +751,7 @@ namespace LightsEnd
             // The effect is begun before the batch, and the batch is ended before the effect. As
             // with Animatable.Draw, the caller's batch is left begun with default settings.
             e.Begin();
-            spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Deferred, SaveStateMode.None );
+            spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.None );
             e.Parameters[ "startBlendY" ].SetValue( blendY_start );
             e.Parameters[ "endBlendY" ].SetValue( blendY_end );
 

@@ -1295,7 +1295,7 @@ namespace LightsEnd
 				// as set up in LoadContent.
 				graphics.GraphicsDevice.ResolveBackBuffer(ResolveTexture);
 
-				spriteBatch.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.None);
+				spriteBatch.Begin(SpriteBlendMode.None, SpriteSortMode.Immediate, SaveStateMode.None);
 				float fadeVal = 0.6f;
 
 				Effect fadeEffect = FadeEffect.Asset;
@@ -1354,7 +1354,7 @@ namespace LightsEnd
 			if (asset != null && asset.Asset != null && !F.GuideVisible())
 			{
 				spriteBatch.Begin();
-				Texture2D tex = gameSavingTexture.Asset;
+				Texture2D tex = asset.Asset;
 				Rectangle rect = new Rectangle(120, G.ScreenHeight/2 - tex.Height/2, tex.Width, tex.Height);
 				spriteBatch.Draw(asset.Asset, rect, Color.White);
 				spriteBatch.End();

@@ -292,23 +292,36 @@ namespace LightsEnd
 							if (storageContainer != null)
 							{
 								string path = System.IO.Path.Combine(storageContainer.Path, "save.sav");
-								FileStream fileStream = File.Create(path);
-								if (fileStream != null && fileStream.CanWrite)
+								FileStream fileStream = null;
+								try
 								{
-									LightsEndGame lightsEndGame = LightsEndGame.Get();
-									if (lightsEndGame != null)
+									fileStream = File.Create(path);
+									if (fileStream != null && fileStream.CanWrite)
 									{
-										int currentZoneIndex = lightsEndGame.CurrentZoneIndex;
-										// The zone is stored as one byte, so indices above 255
-										// wrap, e.g. 257 is saved as 1.
-										byte value = (byte)currentZoneIndex;
-										fileStream.WriteByte(value);
+										LightsEndGame lightsEndGame = LightsEndGame.Get();
+										if (lightsEndGame != null)
+										{
+											int currentZoneIndex = lightsEndGame.CurrentZoneIndex;
+											// The zone is stored as one byte, so indices above 255
+											// wrap, e.g. 257 is saved as 1.
+											byte value = (byte)currentZoneIndex;
+											fileStream.WriteByte(value);
+										}
+										fileStream.Close();
+										storageContainer.Dispose();
+										Save.Saving = false;
+										Save.GameJustSaved = true;
+										Save.messageCounter = 2f;
 									}
-									fileStream.Close();
+								}
+								catch (IOException)
+								{
+									// A save that fails, e.g. on full storage, ends here, so the
+									// thread goes on serving requests.
+									if (fileStream != null)
+										fileStream.Close();
 									storageContainer.Dispose();
 									Save.Saving = false;
-									Save.GameJustSaved = true;
-									Save.messageCounter = 2f;
 								}
 							}
 						}
@@ -335,9 +348,9 @@ namespace LightsEnd
 									{
 										continue;
 									}
-									// ReadByte returns -1 on an empty file, which becomes the
-									// loaded zone.
-									Save.zoneLoaded = fileStream2.ReadByte();
+									// ReadByte returns -1 on an empty file, which loads as no
+									// save, zone 0.
+									Save.zoneLoaded = Math.Max(0, fileStream2.ReadByte());
 									fileStream2.Close();
 								}
 								storageContainer2.Dispose();

@@ -367,7 +367,7 @@ namespace LightsEnd
 			ResolveTexture2D resolveTexture = LightsEndGame.Get().ResolveTexture;
 			graphics.GraphicsDevice.ResolveBackBuffer(resolveTexture);
 
-			spriteBatch.Begin(SpriteBlendMode.None, SpriteSortMode.Deferred, SaveStateMode.None);
+			spriteBatch.Begin(SpriteBlendMode.None, SpriteSortMode.Immediate, SaveStateMode.None);
 			Effect e = effect.Asset;
 			e.Begin();
 			e.Parameters[parameter].SetValue(value);

@@ -426,10 +426,10 @@ namespace LightsEndData
 				separatedString[0][0] == '*' || separatedString[0][0] == '>' || separatedString[0][0] == ']') // this reserves entire first characters for code. text starting with these characters (like yelling for example :P ) will be interpreted as code line starts >_<
 			{
 				// The line was split on '\n' with any '\r' dropped, so its stored length omits
-				// both line-end characters; stepping back Length + 2 lands on the line's first
-				// character only for "\r\n" endings and one-byte characters. Returning false
-				// leaves this header line unread for the caller.
-				reader.BaseStream.Position -= readLine.Length + 2; // back the reader before the line started, minus 2 to account for \n\r characters
+				// both line-end characters; stepping back its UTF-8 byte count + 2 lands on the
+				// line's first character only for "\r\n" endings. Returning false leaves this
+				// header line unread for the caller.
+				reader.BaseStream.Position -= System.Text.Encoding.UTF8.GetByteCount(readLine) + 2; // back the reader before the line started, minus 2 to account for \n\r characters
 				return false; // done processing. go back to trigger read
 			}
 			if (separatedString[0] == "dialog" || separatedString[0] == "d")
@@ -464,7 +464,7 @@ namespace LightsEndData
 			}
 			else if (separatedString[0] == "god_dialog")
 			{
-				if (separatedString.Length > 2)
+				if (separatedString.Length > 1)
 				{
 					GodDialogSceneDataEntry godDialogEntry = new GodDialogSceneDataEntry();
 					for (int s = 1; s < separatedString.Length; s++)
@@ -661,13 +661,13 @@ namespace LightsEndData
 			{
 				Entries.Add(new FadeSceneDataEntry());
 			}
-			else if (separatedString[0] == "call" || separatedString[0] == "/call")
+			else if ((separatedString[0] == "call" || separatedString[0] == "/call") && separatedString.Length >= 2)
 			{
 				CallSceneDataEntry callEntry = new CallSceneDataEntry();
 				callEntry.SharedSceneName = separatedString[1];
 				Entries.Add(callEntry);
 			}
-			else if (separatedString[0] == "set" || separatedString[0] == "/set")
+			else if ((separatedString[0] == "set" || separatedString[0] == "/set") && separatedString.Length >= 2)
 			{
 				SetSceneDataEntry setEntry = new SetSceneDataEntry();
 				setEntry.FlagName = separatedString[1];
@@ -894,34 +894,39 @@ namespace LightsEndData
 			System.IO.FileStream stream = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 			System.IO.BinaryReader reader = new System.IO.BinaryReader(stream);
 
-			newCollisionData.Width = reader.ReadInt32();
-			newCollisionData.Height = reader.ReadInt32();
-
-			// Ceiling of Width * Height / 8 for a bitmap packed one bit per cell: 10 x 3 = 30 bits
-			// gives (29 / 8) + 1 = 4 bytes. A zero-area map still yields 1 byte, so the file must
-			// hold that padding byte.
-			int byteCount = (newCollisionData.Width * newCollisionData.Height - 1) / 8 + 1;
-			newCollisionData.Bytes = reader.ReadBytes(byteCount);
-
-			int waypointCount = reader.ReadInt32();
-			newCollisionData.Waypoints = new Waypoint[waypointCount];
-			for (int i = 0; i < waypointCount; i++)
+			try
 			{
-				Waypoint waypoint = newCollisionData.Waypoints[i] = new Waypoint();
-				waypoint.Pos.X = reader.ReadInt32();
-				waypoint.Pos.Y = reader.ReadInt32();
-				int visibleWayPointCount = reader.ReadInt32();
-				
-				waypoint.VisibleWaypointIndices = new int[visibleWayPointCount];
-				for(int vWPCount = 0; vWPCount < visibleWayPointCount; vWPCount++)
+				newCollisionData.Width = reader.ReadInt32();
+				newCollisionData.Height = reader.ReadInt32();
+
+				// Ceiling of Width * Height / 8 for a bitmap packed one bit per cell: 10 x 3 = 30 bits
+				// gives (29 / 8) + 1 = 4 bytes. A zero-area map still yields 1 byte, so the file must
+				// hold that padding byte.
+				int byteCount = (newCollisionData.Width * newCollisionData.Height - 1) / 8 + 1;
+				newCollisionData.Bytes = reader.ReadBytes(byteCount);
+
+				int waypointCount = reader.ReadInt32();
+				newCollisionData.Waypoints = new Waypoint[waypointCount];
+				for (int i = 0; i < waypointCount; i++)
 				{
-					waypoint.VisibleWaypointIndices[vWPCount] = reader.ReadInt32();
+					Waypoint waypoint = newCollisionData.Waypoints[i] = new Waypoint();
+					waypoint.Pos.X = reader.ReadInt32();
+					waypoint.Pos.Y = reader.ReadInt32();
+					int visibleWayPointCount = reader.ReadInt32();
+				
+					waypoint.VisibleWaypointIndices = new int[visibleWayPointCount];
+					for(int vWPCount = 0; vWPCount < visibleWayPointCount; vWPCount++)
+					{
+						waypoint.VisibleWaypointIndices[vWPCount] = reader.ReadInt32();
+					}
 				}
 			}
-
-			// Closing the reader closes the stream too, so the second close has no further effect.
-			reader.Close();
-			stream.Close();
+			finally
+			{
+				// Closing the reader closes the stream too, so the second close has no further effect.
+				reader.Close();
+				stream.Close();
+			}
 
 
 			return newCollisionData;

@@ -133,10 +133,10 @@ namespace LightsEndData
             // to StageData.
             if (splitStrs[0] == "Begin" || splitStrs[0] == "Shared" || splitStrs[0] == "Trigger")
             {
-                // Seeks back over the line plus its "\n" and one more byte, so the outer loop
-                // re-reads the header; this assumes a "\r\n" ending and one byte per char, and a
-                // "\n"-only file would land one byte early.
-                reader.BaseStream.Position -= readLine.Length + 2;
+                // Seeks back over the line's UTF-8 bytes plus its "\n" and one more byte, so the
+                // outer loop re-reads the header; this assumes a "\r\n" ending, and a "\n"-only
+                // file would land one byte early.
+                reader.BaseStream.Position -= System.Text.Encoding.UTF8.GetByteCount(readLine) + 2;
                 return false;
             }
 
@@ -261,7 +261,7 @@ namespace LightsEndData
             // back.
             if (splitStrs[0] == "Begin" || splitStrs[0] == "Shared" || splitStrs[0] == "Trigger")
             {
-                reader.BaseStream.Position -= readLine.Length + 2;
+                reader.BaseStream.Position -= System.Text.Encoding.UTF8.GetByteCount(readLine) + 2;
                 return false;
             }
 
@@ -380,33 +380,38 @@ namespace LightsEndData
         {
             StageData data = new StageData();
 
-            // BinaryReader decodes UTF-8 by default, so non-ASCII text breaks the
-            // one-byte-per-char seek-back.
+            // BinaryReader decodes UTF-8 by default, and the seek-backs count a line's UTF-8
+            // bytes.
             FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
             BinaryReader reader = new BinaryReader(stream);
 
-            string readLine = "";
-            while (reader.BaseStream.Position != reader.BaseStream.Length)
+            try
             {
-                char nextChar = reader.ReadChar();
-                if (nextChar == '\n')
+                string readLine = "";
+                while (reader.BaseStream.Position != reader.BaseStream.Length)
+                {
+                    char nextChar = reader.ReadChar();
+                    if (nextChar == '\n')
+                    {
+                        data.ProcessLine(ref readLine, ref reader);
+                        readLine = "";
+                    }
+                    else if (nextChar != '\r')
+                    {
+                        readLine += nextChar;
+                    }
+                }
+                if (readLine != "")
                 {
                     data.ProcessLine(ref readLine, ref reader);
-                    readLine = "";
-                }
-                else if (nextChar != '\r')
-                {
-                    readLine += nextChar;
                 }
             }
-            if (readLine != "")
+            finally
             {
-                data.ProcessLine(ref readLine, ref reader);
+                // In a finally block, so an exception while parsing closes the file too.
+                reader.Close();
+                stream.Close();
             }
-
-            // Not in a finally block, so an exception while parsing leaves the file open.
-            reader.Close();
-            stream.Close();
 
             return data;
         }

@@ -31,7 +31,7 @@ namespace Microsoft.Xna.Framework.Graphics
 
 	public enum SpriteSortMode
 	{
-		Deferred
+		Immediate
 	}
 
 	public enum SaveStateMode
