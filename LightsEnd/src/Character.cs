@@ -163,12 +163,12 @@ public class Character : Animatable
             return false;
         }
 
-        LightsEndData.PortraitData temp;
+        LightsEndData.PortraitData portrait;
         for (int i = 0; i < characterData.Asset.Portraits.Count; i++)
         {
-            temp = characterData.Asset.Portraits[i];
+            portrait = characterData.Asset.Portraits[i];
 
-            AssetData<Texture2D> tex = AssetManager.LoadTexture("Characters/" + ZoneEntryData.AssetName + "/" + temp.TextureName);
+            AssetData<Texture2D> tex = AssetManager.LoadTexture("Characters/" + ZoneEntryData.AssetName + "/" + portrait.TextureName);
             if (tex.Asset == null)
             {
                 return false;
@@ -794,8 +794,8 @@ public class Character : Animatable
             }
             else
             {
-                Vector2 nomove = new Vector2(0);
-                UpdateMovement(nomove, dt, MyMap, false, true);
+                Vector2 noMove = new Vector2(0);
+                UpdateMovement(noMove, dt, MyMap, false, true);
             }
         }
     }
@@ -834,7 +834,7 @@ public class Character : Animatable
                 return true;
             }
 
-            int collisionHalfx = (int)characterData.Asset.CollisionDimensions.X / 2;
+            int collisionHalfX = (int)characterData.Asset.CollisionDimensions.X / 2;
             int collisionHalfY = (int)characterData.Asset.CollisionDimensions.Y / 2;
             Point modifiedDest;
             switch (returnHomePortal.ExitDir)
@@ -852,12 +852,12 @@ public class Character : Animatable
                     break;
                 case FacingDirection.LEFT:
                     modifiedDest = returnHomePortal.Dest;
-                    modifiedDest.X += collisionHalfx + G.CollisionAvoidanceBuffer + 8;
+                    modifiedDest.X += collisionHalfX + G.CollisionAvoidanceBuffer + 8;
                     break;
                 case FacingDirection.RIGHT:
                 default:
                     modifiedDest = returnHomePortal.Dest;
-                    modifiedDest.X -= collisionHalfx + G.CollisionAvoidanceBuffer + 8;
+                    modifiedDest.X -= collisionHalfX + G.CollisionAvoidanceBuffer + 8;
                     break;
             }
             
@@ -1003,8 +1003,8 @@ public class Character : Animatable
             // command is another walk, so chained walks do not flash an idle pose between them.
             if ( commands.Count < 2 || !(commands[ 1 ] is WalkCommand) )
             {
-                Vector2 hack2 = new Vector2( 0 );
-                UpdateMovement( hack2, dt, MyMap, false, false );
+                Vector2 noMove = new Vector2( 0 );
+                UpdateMovement( noMove, dt, MyMap, false, false );
             }
             // Clearing MyPath at arrival means the next pathing move starts from a fresh route.
             MyPath = null;
@@ -1149,8 +1149,8 @@ public class Character : Animatable
                 SetPosition(landPos.X, landPos.Y);
                 leavingMap = false;
                 landing = true;
-                Vector2 hack = new Vector2(0);
-                UpdateMovement(hack, dt, MyMap, true, false);
+                Vector2 noMove = new Vector2(0);
+                UpdateMovement(noMove, dt, MyMap, true, false);
                 // Updating the new map once with zero time brings it up to date before the
                 // player's landing is first drawn.
                 MyMap.Update(0); // hack.

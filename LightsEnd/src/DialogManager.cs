@@ -35,10 +35,10 @@ namespace LightsEnd
 			// Break the dialog into multiple entries if the dialog doesn't fit in the rectangle
 			while (lines.Count > 7)
 			{
-				List<string> lines2 = new List<string>();
+				List<string> entryLines = new List<string>();
 				for (int i = 0; i < 7; i++)
-					lines2.Add(lines[i]);
-				entries.Add(new CommonDialogEntry(character, portraitTextureName, lines2));
+					entryLines.Add(lines[i]);
+				entries.Add(new CommonDialogEntry(character, portraitTextureName, entryLines));
 				lines.RemoveRange(0, 7);
 			}
 
@@ -66,10 +66,10 @@ namespace LightsEnd
 			// Break the dialog into multiple entries if the dialog doesn't fit in the rectangle
 			while (lines.Count > 9)
 			{
-				List<string> lines2 = new List<string>();
+				List<string> entryLines = new List<string>();
 				for (int i = 0; i < 9; i++)
-					lines2.Add(lines[i]);
-				entries.Add(new GodDialogEntry(lines2));
+					entryLines.Add(lines[i]);
+				entries.Add(new GodDialogEntry(entryLines));
 				lines.RemoveRange(0, 9);
 			}
 
@@ -236,25 +236,25 @@ namespace LightsEnd
 
 				if (done)
 				{
-                    LightsEndGame obj = LightsEndGame.Get();
+                    LightsEndGame game = LightsEndGame.Get();
 
 					// The A prompt is drawn through the alpha effect, so the batch is ended and
 					// restarted in Immediate mode to apply it, then restarted plain for later
 					// drawing.
-					if (obj.AButton.Loaded() && obj.AlphaEffect.Asset != null && obj.CurrentZoneIndex != 25)
+					if (game.AButton.Loaded() && game.AlphaEffect.Asset != null && game.CurrentZoneIndex != 25)
 					{
 						spriteBatch.End();
 						spriteBatch.Begin(SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.None);
 						// Prompt fades in over 0.3 s once all lines are shown.
 						float alpha = (ticker - secondsPerLine * Lines.Count) / 0.3f;
 						alpha = Math.Min(1.0f, Math.Max(0.0f, alpha));
-						Effect alphaEffect = obj.AlphaEffect.Asset;
+						Effect alphaEffect = game.AlphaEffect.Asset;
 						alphaEffect.Begin();
 						alphaEffect.Parameters["alpha"].SetValue(alpha);
 						alphaEffect.CurrentTechnique.Passes[0].Begin();
-						obj.AButton.Position = new Point(G.ScreenWidth / 2, 100 + 60 * Lines.Count + 50);
-						obj.AButton.DrawInScreenCoords = true;
-						obj.AButton.Draw(spriteBatch);
+						game.AButton.Position = new Point(G.ScreenWidth / 2, 100 + 60 * Lines.Count + 50);
+						game.AButton.DrawInScreenCoords = true;
+						game.AButton.Draw(spriteBatch);
 						spriteBatch.End();
 						alphaEffect.CurrentTechnique.Passes[0].End();
 						alphaEffect.End();

@@ -64,12 +64,12 @@ namespace LightsEnd
 			if (!G.IsXbox)
 				return true;
 
-			LightsEndGame obj = LightsEndGame.Get();
+			LightsEndGame game = LightsEndGame.Get();
 
-			if (obj.GettingPlayer)
+			if (game.GettingPlayer)
 				return false;
 
-			PlayerIndex playerIndex = obj.CurrentPlayerIndex;
+			PlayerIndex playerIndex = game.CurrentPlayerIndex;
 			Microsoft.Xna.Framework.GamerServices.SignedInGamer signedInGamer = Gamer.SignedInGamers[playerIndex];
 			bool signedIn = signedInGamer != null;
 			return signedIn;

@@ -218,10 +218,10 @@ namespace LightsEnd
                 destRect = new Rectangle( Position.X - drawOffset.X - viewPosition.X + (int) curZone.EarthquakeOffset.X,
                                           Position.Y - drawOffset.Y - viewPosition.Y + (int) curZone.EarthquakeOffset.Y, w, h );
 
-            LightsEndGame g = LightsEndGame.Get();
+            LightsEndGame game = LightsEndGame.Get();
             // Flash takes precedence over WhiteAlpha. Either effect is skipped, and the plain draw
             // used, while its asset has not loaded yet.
-            if ( Flash > 0 && g.FlashEffect.Asset != null )
+            if ( Flash > 0 && game.FlashEffect.Asset != null )
             {
                 // The batch is restarted so the effect pass applies to this one sprite only. The
                 // pass is wrapped around the draw, and the Immediate batch draws the sprite while
@@ -232,7 +232,7 @@ namespace LightsEnd
                 // Flash values outside 0..1 are clamped. Any value above 0 turns the effect on.
                 float flashAmount = Math.Min( 1.0f, Math.Max( 0.0f, Flash ) );
 
-                Effect e = g.FlashEffect.Asset;
+                Effect e = game.FlashEffect.Asset;
                 e.Begin();
                 e.Parameters[ "flash" ].SetValue( flashAmount );
 
@@ -245,14 +245,14 @@ namespace LightsEnd
                 spriteBatch.End();
                 spriteBatch.Begin();
             }
-            else if ( WhiteAlpha >= 0.0f && g.WhiteAlphaEffect.Asset != null )
+            else if ( WhiteAlpha >= 0.0f && game.WhiteAlphaEffect.Asset != null )
             {
                 spriteBatch.End();
                 spriteBatch.Begin( SpriteBlendMode.AlphaBlend, SpriteSortMode.Immediate, SaveStateMode.None );
 
                 float whiteAlpha = Math.Min( 1.0f, Math.Max( 0.0f, WhiteAlpha ) );
 
-                Effect e = g.WhiteAlphaEffect.Asset;
+                Effect e = game.WhiteAlphaEffect.Asset;
                 e.Begin();
                 e.Parameters[ "alpha" ].SetValue( whiteAlpha );
 
@@ -697,10 +697,10 @@ namespace LightsEnd
 
             if ( centered )
             {
-                Vector2 origin = fontSprite.MeasureString( text );
+                Vector2 textSize = fontSprite.MeasureString( text );
                 // Half the measured width, truncated to a whole pixel, so the text starts at a
                 // whole-pixel offset.
-                drawPosition.X -= (int)origin.X / 2;
+                drawPosition.X -= (int)textSize.X / 2;
             }
 
             spriteBatch.DrawString( fontSprite, text, drawPosition, color );
@@ -737,8 +737,8 @@ namespace LightsEnd
 
             if ( centered )
             {
-                Vector2 origin = fontSprite.MeasureString( text );
-                drawPosition.X -= (int)origin.X / 2;
+                Vector2 textSize = fontSprite.MeasureString( text );
+                drawPosition.X -= (int)textSize.X / 2;
             }
 
             // With LineSpacing = 30, rowHeight is 60. Then y = 100 and an amount of 1.5 give

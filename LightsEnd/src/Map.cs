@@ -88,12 +88,12 @@ namespace LightsEnd
                 numHorizontalTextures = (mapData.Asset.Dimensions.X - 1) / G.MapTextureSize + 1;
                 numVerticalTextures = (mapData.Asset.Dimensions.Y - 1) / G.MapTextureSize + 1;
                 textures = new AssetData<Texture2D>[numHorizontalTextures, numVerticalTextures];
-                for( int y = 0; y < numHorizontalTextures; ++y )
+                for( int x = 0; x < numHorizontalTextures; ++x )
                 {
-                    for( int x = 0; x < numVerticalTextures; ++x )
+                    for( int y = 0; y < numVerticalTextures; ++y )
                     {
-                        string assetPath = "Maps/" + pathName + "/Textures/Texture_" + y + "_" + x;
-                        textures[y, x] = AssetManager.LoadTexture(assetPath);
+                        string assetPath = "Maps/" + pathName + "/Textures/Texture_" + x + "_" + y;
+                        textures[x, y] = AssetManager.LoadTexture(assetPath);
                     }
                 }
                 collisionData = AssetManager.LoadCollision("Maps/" + pathName + "/Collision");
@@ -128,11 +128,11 @@ namespace LightsEnd
                 return false;
             }
             // Texture assets must not be null, all characters must be presentable, and all props must be presentable.
-            for( int y = 0; y < numHorizontalTextures; ++y )
+            for( int x = 0; x < numHorizontalTextures; ++x )
             {
-                for( int x = 0; x < numVerticalTextures; ++x )
+                for( int y = 0; y < numVerticalTextures; ++y )
                 {
-                    if( textures[y, x].Asset == null )
+                    if( textures[x, y].Asset == null )
                     {
                         return false;
                     }
@@ -338,7 +338,7 @@ namespace LightsEnd
             Point basePagePoint = View.Position;
             // Textures.
             int numPages = textures.GetLength(0);
-            int numTextures = mapData.Asset.Dimensions.X;
+            int mapWidth = mapData.Asset.Dimensions.X;
             int basePageIndex = basePagePoint.X;
 
             // Scroll left by moving the page index forward.
@@ -348,7 +348,7 @@ namespace LightsEnd
             }
 
             // First, normalize the base page index, so that the loops have smaller counts for performance.
-            basePageIndex %= numTextures;
+            basePageIndex %= mapWidth;
             int startVerticalIndex = basePagePoint.Y / G.MapTextureSize;
             int endVerticalIndex = (basePagePoint.Y + G.ScreenHeight) / G.MapTextureSize;
 
@@ -375,7 +375,7 @@ namespace LightsEnd
                     spriteBatch.Draw(assetData.Asset, destination, Color.White);
                 }
                 basePageIndex += width - basePageOffset;
-                basePageIndex %= numTextures;
+                basePageIndex %= mapWidth;
 
                 x += width - basePageOffset;
             }
@@ -689,9 +689,9 @@ namespace LightsEnd
             // first in each byte. A set bit means passable. For example, with Width 100, pixel
             // (10, 9) is cell (2, 2), offset 202, byte 25, bit 2, mask 4.
             int w = collisionData.Asset.Width;
-            int xx = x / 4;
-            int yy = y / 4;
-            int offset = w * yy + xx;
+            int cellX = x / 4;
+            int cellY = y / 4;
+            int offset = w * cellY + cellX;
             int offsetByte = offset / 8;
             int offsetBit = offset - 8 * offsetByte;
             byte offsetBitMask = (byte) (1 << offsetBit);
@@ -902,17 +902,17 @@ namespace LightsEnd
                     int dxFlip = (!isVertical ? 0 : n - normAmount) + dx;
                     int dyFlip = (isVertical ? 0 : n - normAmount) + dy;
 
-                    int xx = colX + dxFlip;
-                    int yy = colY + dyFlip;
-                    int xlx = colEndX + dxFlip;
-                    int yly = colEndY + dyFlip;
+                    int lineStartX = colX + dxFlip;
+                    int lineStartY = colY + dyFlip;
+                    int lineEndX = colEndX + dxFlip;
+                    int lineEndY = colEndY + dyFlip;
                     // A line whose start or end falls off the grid is skipped, not treated as
                     // blocked, so a box overhanging the map edge can still be judged visible.
-                    if (xx < 0 || xlx < 0 || yy < 0 || yly < 0 || xx >= colMapWidth || xlx >= colMapWidth || yy >= colMapHeight || yly >= colMapHeight)
+                    if (lineStartX < 0 || lineEndX < 0 || lineStartY < 0 || lineEndY < 0 || lineStartX >= colMapWidth || lineEndX >= colMapWidth || lineStartY >= colMapHeight || lineEndY >= colMapHeight)
                     {
                         continue;
                     }
-                    if (!TestLine(xx, yy, xlx, yly, me))
+                    if (!TestLine(lineStartX, lineStartY, lineEndX, lineEndY, me))
                     {
                         return false;
                     }
@@ -992,22 +992,22 @@ namespace LightsEnd
                     // Doing 5 of these steps may be a silly idea, since it's expensive.
                     for (int s = 0; s < 5; ++s)
                     {
-                        int xx = (int)(x + step * xDiff);
-                        int yy = (int)(y + step * yDiff);
-                        dx = colX - xx;
-                        dy = colY - yy;
+                        int probeX = (int)(x + step * xDiff);
+                        int probeY = (int)(y + step * yDiff);
+                        dx = colX - probeX;
+                        dy = colY - probeY;
                         dist2 = dx * dx + dy * dy;
                         bool notInRange = dist2 > 120 * 120;
                         // Should this notInRange thing be here? It shouldn't hurt either way.
-                        if (!notInRange && TestVisibility(colX, colY, colDXMin, colDYMin, colDXMax, colDYMax, xx, yy, colMapWidth, colMapHeight, me))
+                        if (!notInRange && TestVisibility(colX, colY, colDXMin, colDYMin, colDXMax, colDYMax, probeX, probeY, colMapWidth, colMapHeight, me))
                         {
                             // Bit 7 marks the first probe and bit 3 the fifth. A success at an
                             // earlier, coarser step outweighs all later ones, so a larger mask
                             // means a point reached further along the segment.
                             flags |= (byte)((128 >> s));
                             step += scaleDown;
-                            pCur.X = xx;
-                            pCur.Y = yy;
+                            pCur.X = probeX;
+                            pCur.Y = probeY;
                         }
                         else
                         {
@@ -1273,7 +1273,7 @@ namespace LightsEnd
                 for( int i = 0; i < wp.VisibleWaypointIndices.Length; ++i )
                 {
                     Node n = NodeField[wp.VisibleWaypointIndices[i]];
-                    Waypoint wp2 = n.Me;
+                    Waypoint neighbourWp = n.Me;
                     // Nodes closed in this search are final. Neighbour indices come from the
                     // collision asset and must be valid indices into NodeField.
                     if( n.OpenOrClosed == closed )
@@ -1281,8 +1281,8 @@ namespace LightsEnd
                         continue;
                     }
 
-                    float dx = wp.Pos.X - wp2.Pos.X;
-                    float dy = wp.Pos.Y - wp2.Pos.Y;
+                    float dx = wp.Pos.X - neighbourWp.Pos.X;
+                    float dy = wp.Pos.Y - neighbourWp.Pos.Y;
                     Vector2 diff = new Vector2(dx, dy);
                     float nodeCost = diff.Length();
                     float newCost = nodeCost + best.Cost;

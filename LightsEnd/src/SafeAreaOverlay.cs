@@ -34,21 +34,21 @@ namespace LightsEnd
 		{
 			Viewport viewport = base.GraphicsDevice.Viewport;
 			// The safe area is 80% of 1280x720, inset 128 by 72 pixels per side.
-			Rectangle rectangle = new Rectangle(128, 72, 1024, 576);
-			int num = viewport.X + viewport.Width;
-			int num2 = viewport.Y + viewport.Height;
+			Rectangle safeArea = new Rectangle(128, 72, 1024, 576);
+			int right = viewport.X + viewport.Width;
+			int bottom = viewport.Y + viewport.Height;
 			// Left and right strips take the full height; top and bottom strips span only the safe
 			// width so corners are not shaded twice.
-			Rectangle destinationRectangle = new Rectangle(viewport.X, viewport.Y, rectangle.X - viewport.X, viewport.Height);
-			Rectangle destinationRectangle2 = new Rectangle(rectangle.Right, viewport.Y, num - rectangle.Right, viewport.Height);
-			Rectangle destinationRectangle3 = new Rectangle(rectangle.Left, viewport.Y, rectangle.Width, rectangle.Top - viewport.Y);
-			Rectangle destinationRectangle4 = new Rectangle(rectangle.Left, rectangle.Bottom, rectangle.Width, num2 - rectangle.Bottom);
+			Rectangle leftStrip = new Rectangle(viewport.X, viewport.Y, safeArea.X - viewport.X, viewport.Height);
+			Rectangle rightStrip = new Rectangle(safeArea.Right, viewport.Y, right - safeArea.Right, viewport.Height);
+			Rectangle topStrip = new Rectangle(safeArea.Left, viewport.Y, safeArea.Width, safeArea.Top - viewport.Y);
+			Rectangle bottomStrip = new Rectangle(safeArea.Left, safeArea.Bottom, safeArea.Width, bottom - safeArea.Bottom);
 			Color color = new Color(Color.Red, 0.5f);
 			this.spriteBatch.Begin();
-			this.spriteBatch.Draw(this.dummyTexture, destinationRectangle, color);
-			this.spriteBatch.Draw(this.dummyTexture, destinationRectangle2, color);
-			this.spriteBatch.Draw(this.dummyTexture, destinationRectangle3, color);
-			this.spriteBatch.Draw(this.dummyTexture, destinationRectangle4, color);
+			this.spriteBatch.Draw(this.dummyTexture, leftStrip, color);
+			this.spriteBatch.Draw(this.dummyTexture, rightStrip, color);
+			this.spriteBatch.Draw(this.dummyTexture, topStrip, color);
+			this.spriteBatch.Draw(this.dummyTexture, bottomStrip, color);
 			this.spriteBatch.End();
 		}
 	}

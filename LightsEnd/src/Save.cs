@@ -334,26 +334,26 @@ namespace LightsEnd
 						Save.requestThreadLoad = false;
 						if (Save.storageDevice != null)
 						{
-							StorageContainer storageContainer2 = Save.storageDevice.OpenContainer("LightsEnd");
-							if (storageContainer2 != null)
+							StorageContainer storageContainer = Save.storageDevice.OpenContainer("LightsEnd");
+							if (storageContainer != null)
 							{
-								string path2 = System.IO.Path.Combine(storageContainer2.Path, "save.sav");
-								if (File.Exists(path2))
+								string path = System.IO.Path.Combine(storageContainer.Path, "save.sav");
+								if (File.Exists(path))
 								{
 									// If opening fails or the stream is unreadable the loop
 									// continues without setting loadDone, and the container stays
 									// open.
-									FileStream fileStream2 = File.Open(path2, FileMode.Open, FileAccess.Read);
-									if (fileStream2 == null || !fileStream2.CanRead)
+									FileStream fileStream = File.Open(path, FileMode.Open, FileAccess.Read);
+									if (fileStream == null || !fileStream.CanRead)
 									{
 										continue;
 									}
 									// ReadByte returns -1 on an empty file, which loads as no
 									// save, zone 0.
-									Save.zoneLoaded = Math.Max(0, fileStream2.ReadByte());
-									fileStream2.Close();
+									Save.zoneLoaded = Math.Max(0, fileStream.ReadByte());
+									fileStream.Close();
 								}
-								storageContainer2.Dispose();
+								storageContainer.Dispose();
 								// loadDone is set even when no file exists, leaving zoneLoaded at
 								// its previous value, 0 at start.
 								Save.loadDone = true;
@@ -368,16 +368,16 @@ namespace LightsEnd
 						Save.requestThreadDelete = false;
 						if (Save.storageDevice != null)
 						{
-							StorageContainer storageContainer3 = Save.storageDevice.OpenContainer("LightsEnd");
-							if (storageContainer3 != null)
+							StorageContainer storageContainer = Save.storageDevice.OpenContainer("LightsEnd");
+							if (storageContainer != null)
 							{
-								string path3 = System.IO.Path.Combine(storageContainer3.Path, "save.sav");
-								if (File.Exists(path3))
+								string path = System.IO.Path.Combine(storageContainer.Path, "save.sav");
+								if (File.Exists(path))
 								{
-									File.Delete(path3);
+									File.Delete(path);
 									Save.zoneLoaded = 0;
 								}
-								storageContainer3.Dispose();
+								storageContainer.Dispose();
 							}
 						}
 					}

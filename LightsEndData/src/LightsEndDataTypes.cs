@@ -819,9 +819,9 @@ namespace LightsEndData
 			{
 				if (separatedString.Length > 1)
 				{
-					StickifySceneDataEntry ent = new StickifySceneDataEntry();
-					ent.PropName = separatedString[1];
-					Entries.Add(ent);
+					StickifySceneDataEntry stickifyEntry = new StickifySceneDataEntry();
+					stickifyEntry.PropName = separatedString[1];
+					Entries.Add(stickifyEntry);
 				}
 			}
 			else if (separatedString[0] == "purchase")
