@@ -227,7 +227,7 @@ namespace LightsEnd
         audioEngine = new AudioEngine(AudioManager.AudioSettingsPath);
         soundBank = new SoundBank(audioEngine, audioFile);
       }
-      catch (NoAudioHardwareException e)
+      catch (NoAudioHardwareException)
       {
         Invalidate();
       }
@@ -307,7 +307,7 @@ namespace LightsEnd
 
         AudioManager.AudioLoadingFlag = false;
       }
-      catch (NoAudioHardwareException e)
+      catch (NoAudioHardwareException)
       {
         AudioManager.AudioLoadingFlag = false;
         Invalidate();
@@ -356,7 +356,7 @@ namespace LightsEnd
         // This overload opens the wave bank for streaming, which suits long music tracks.
         waveBank = new WaveBank(audioEngine, waveFile, 0, 4);
       }
-      catch (NoAudioHardwareException e)
+      catch (NoAudioHardwareException)
       {
         Invalidate();
       }

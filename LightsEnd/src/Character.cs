@@ -559,8 +559,7 @@ public class Character : Animatable
         {
             // While landing the player ignores input; UpdateLanding returns true for each frame it
             // moves the character in.
-            bool landingDone = UpdateLanding(dt);
-            if (landingDone)
+            if (UpdateLanding(dt))
             {
                 return;
             }
@@ -780,8 +779,7 @@ public class Character : Animatable
             // Else if landing, only do stuff with landing.
             if (landing)
             {
-                bool landingDone = UpdateLanding(dt);
-                if (landingDone)
+                if (UpdateLanding(dt))
                 {
                     return;
                 }
@@ -834,8 +832,8 @@ public class Character : Animatable
                 return true;
             }
 
-            int collisionHalfX = (int)characterData.Asset.CollisionDimensions.X / 2;
-            int collisionHalfY = (int)characterData.Asset.CollisionDimensions.Y / 2;
+            int collisionHalfX = characterData.Asset.CollisionDimensions.X / 2;
+            int collisionHalfY = characterData.Asset.CollisionDimensions.Y / 2;
             Point modifiedDest;
             switch (returnHomePortal.ExitDir)
             {

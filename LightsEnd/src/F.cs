@@ -20,8 +20,7 @@ namespace LightsEnd
 		{
 			TimeSpan elapsed = gameTime.ElapsedRealTime;
 			// A frame under 1 ms reports 0.001 s to keep 1/dt finite.
-			float seconds = (elapsed.TotalMilliseconds < 1 ? 0.001f : (float)gameTime.ElapsedRealTime.TotalSeconds);
-			return seconds;
+			return elapsed.TotalMilliseconds < 1 ? 0.001f : (float)gameTime.ElapsedRealTime.TotalSeconds;
 		}
 
 		// Draws the minimum FPS over the last second or so
@@ -69,10 +68,7 @@ namespace LightsEnd
 			if (game.GettingPlayer)
 				return false;
 
-			PlayerIndex playerIndex = game.CurrentPlayerIndex;
-			Microsoft.Xna.Framework.GamerServices.SignedInGamer signedInGamer = Gamer.SignedInGamers[playerIndex];
-			bool signedIn = signedInGamer != null;
-			return signedIn;
+			return Gamer.SignedInGamers[game.CurrentPlayerIndex] != null;
 		}
 
 		public static bool GuideVisible()

@@ -572,7 +572,7 @@ namespace LightsEnd
 
             //Instantiate StringBuilder for returned string, we cannot modify returned string because strings in C# are immutable.
             var result = new System.Text.StringBuilder( text );
-            int i = 0, oldPosition = 0;
+            int oldPosition = 0;
             int lineStart = 0;
 
             //Find last space prior to maximum length of each line and replace it with \n
@@ -599,7 +599,6 @@ namespace LightsEnd
                 //Replace last known maximum space position with \n
                 result.Replace( ' ', '\n', oldPosition, 1 );
                 lineStart = oldPosition + 1;
-                i++;
             }
 
             //return resulting string

@@ -145,14 +145,12 @@ namespace LightsEnd
 			// read, so a cancelled selection is not reopened.
 			if (Save.noSaveMode == false && Save.storageDevice == null && Save.attemptedToGetStorageDevice == false)
 			{
-				LightsEndGame lightsEndGame = LightsEndGame.Get();
-				PlayerIndex currentPlayerIndex = lightsEndGame.CurrentPlayerIndex;
 				// The selector cannot be shown while the Guide is already up, so the call waits
 				// for a later frame.
 				if (!F.GuideVisible() && !Save.settingSaveLocation)
 				{
 					Save.settingSaveLocation = true;
-					Save.result = Guide.BeginShowStorageDeviceSelector(currentPlayerIndex, null, null);
+					Save.result = Guide.BeginShowStorageDeviceSelector(LightsEndGame.Get().CurrentPlayerIndex, null, null);
 				}
 				if (Save.settingSaveLocation && Save.result.IsCompleted)
 				{
@@ -301,11 +299,9 @@ namespace LightsEnd
 										LightsEndGame lightsEndGame = LightsEndGame.Get();
 										if (lightsEndGame != null)
 										{
-											int currentZoneIndex = lightsEndGame.CurrentZoneIndex;
 											// The zone is stored as one byte, so indices above 255
 											// wrap, e.g. 257 is saved as 1.
-											byte value = (byte)currentZoneIndex;
-											fileStream.WriteByte(value);
+											fileStream.WriteByte((byte)lightsEndGame.CurrentZoneIndex);
 										}
 										fileStream.Close();
 										storageContainer.Dispose();

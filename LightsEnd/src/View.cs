@@ -137,8 +137,7 @@ namespace LightsEnd
 			// Initial fade start
 			if (T < WhiteFlame.BrightenTime1)
 			{
-				float newCharFlash = T / WhiteFlame.BrightenTime1;
-				ch.Flash = newCharFlash;
+				ch.Flash = T / WhiteFlame.BrightenTime1;
 			}
 			// Initial fade end
 			else if (T < WhiteFlame.BrightenTime1 + WhiteFlame.FadeTime1)
