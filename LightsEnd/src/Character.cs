@@ -1705,13 +1705,12 @@ public class Character : Animatable
                 {
                     // If we are moving directly into a collision (even taking into account sliding above), we might be dealing with 
                     // a one-pixel thick collision so see if a shorter bounding box could navigate it.
-                    if (CollisionDimensions.Y >= 15)
+                    const int new_h = 15;
+                    if (CollisionDimensions.Y >= new_h)
                     {
                         return start;
                     }
 
-                    const int new_h = 15;
-                   
                     Point backupUpDims = new Point(CollisionDimensions.X, new_h);
                     Point backupUpOffset = new Point(backupUpDims.X / 2, new_h / 2);
                     info = GetCollisionInfo(start + moveDirNorm * moveAmount, map, backupUpDims, backupUpOffset, ignoreCharacters);
